@@ -176,7 +176,7 @@ public static class OcrService
     private static async Task<OcrResult> RecognizeWithEngineAsync(BitmapSource source, OcrEngine engine)
     {
         var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(source));
+        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(source));
         using var managed = new MemoryStream();
         encoder.Save(managed);
         var pngBytes = managed.ToArray();

@@ -1,0 +1,42 @@
+using System.Windows;
+using Forms = System.Windows.Forms;
+
+namespace ScreenShotPro.Services;
+
+/// <summary>
+/// Icono de la bandeja del sistema con el menú de acciones de ScreenShot PRO.
+/// </summary>
+public sealed class TrayService : IDisposable
+{
+    private readonly Forms.NotifyIcon _icon;
+    private readonly Windows.MainWindow _main;
+
+    public TrayService(Windows.MainWindow main)
+    {
+        _main = main;
+        _icon = new Forms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            Text = "ScreenShot PRO",
+            Visible = true,
+            ContextMenuStrip = new Forms.ContextMenuStrip()
+        };
+        _icon.DoubleClick += (_, _) => _main.ShowFromTray();
+        RefreshLanguage();
+    }
+
+    public void RefreshLanguage()
+    {
+        var menu = _icon.ContextMenuStrip!;
+        menu.Items.Clear();
+        menu.Items.Add(LocalizationService.T("Abrir programa"), null, (_, _) => _main.ShowFromTray());
+        menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add(LocalizationService.T("Salir"), null, (_, _) => _main.ExitApplication());
+    }
+
+    public void Dispose()
+    {
+        _icon.Visible = false;
+        _icon.Dispose();
+    }
+}
