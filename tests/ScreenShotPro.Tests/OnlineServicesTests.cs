@@ -1,0 +1,49 @@
+using System.Net.Http;
+using ScreenShotPro.Services;
+
+namespace ScreenShotPro.Tests;
+
+public class OnlineServicesTests
+{
+    [Fact]
+    public async Task Translation_sends_text_and_languages_and_joins_the_translated_segments()
+    {
+        using var server = new LocalHttpServer(200, """[[["Hola ","Hello ",null,null,1],["mundo","world",null,null,1]],null,"en"]""");
+        TranslationService.Endpoint = server.Url;
+
+        var translated = await TranslationService.TranslateAsync("Hello world", "en", "es");
+
+        Assert.Equal("Hola mundo", translated);
+        Assert.Contains("sl=en", server.RequestQuery);
+        Assert.Contains("tl=es", server.RequestQuery);
+        Assert.Equal("q=Hello+world", server.RequestBody);
+    }
+
+    [Fact]
+    public async Task Translation_server_error_surfaces_as_an_exception()
+    {
+        using var server = new LocalHttpServer(503, "busy");
+        TranslationService.Endpoint = server.Url;
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => TranslationService.TranslateAsync("Hello", "en", "es"));
+    }
+
+    [Theory]
+    [InlineData("<h2>ScreenShot PRO</h2><p>Versión 9.2.1 · descarga portable</p>", "9.2.1", true)]
+    [InlineData("<p>Version: 1.0.0</p><p>Versión 0.9 anterior</p>", "1.0.0", false)]
+    [InlineData("<p>Página en mantenimiento</p>", null, false)]
+    public async Task Update_check_compares_the_published_version_with_this_one(string page, string? latest, bool available)
+    {
+        using var server = new LocalHttpServer(200, page);
+        UpdateService.ProjectPageUrl = server.Url;
+
+        Assert.Equal((latest, available), await UpdateService.CheckAsync());
+    }
+
+    [Fact]
+    public void The_default_capture_profile_is_the_first_one_settings_falls_back_to()
+    {
+        Assert.Equal(new ScreenShotPro.Models.AppSettings().CaptureProfile, CaptureProfileService.Profiles[0].Id);
+        Assert.Equal(CaptureProfileService.Profiles.Count, CaptureProfileService.Profiles.Select(p => p.Id.ToUpperInvariant()).Distinct().Count());
+    }
+}
