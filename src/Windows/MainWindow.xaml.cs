@@ -69,4 +69,6 @@ public partial class MainWindow : Window
     }
 
     private void Ruler_Click(object sender, RoutedEventArgs e) => new RulerWindow().Show();
+
+    private void About_Click(object sender, RoutedEventArgs e) => new AboutWindow { Owner = this }.ShowDialog();
 }
