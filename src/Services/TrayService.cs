@@ -30,6 +30,7 @@ public sealed class TrayService : IDisposable
         var menu = _icon.ContextMenuStrip!;
         menu.Items.Clear();
         menu.Items.Add(LocalizationService.T("Abrir programa"), null, (_, _) => _main.ShowFromTray());
+        menu.Items.Add(LocalizationService.T("Preferencias"), null, (_, _) => _main.OpenSettings());
         menu.Items.Add(new Forms.ToolStripSeparator());
         menu.Items.Add(LocalizationService.T("Salir"), null, (_, _) => _main.ExitApplication());
     }

@@ -35,7 +35,8 @@ public partial class MainWindow : Window
         }
         // El arte del personaje no está en el proyecto: se muestra un marcador vacío.
         CharacterPanel.Visibility = settings.ShowSyvaniaCharacter ? Visibility.Visible : Visibility.Collapsed;
-        ProfileText.Text = LocalizationService.T("Perfil de comportamiento") + ": " + LocalizationService.T(settings.CaptureProfile);
+        var profile = CaptureProfileService.Profiles.FirstOrDefault(p => string.Equals(p.Id, settings.CaptureProfile, StringComparison.OrdinalIgnoreCase)) ?? CaptureProfileService.Profiles[0];
+        ProfileText.Text = LocalizationService.T("Perfil de comportamiento") + ": " + LocalizationService.T(profile.Name);
     }
 
     public void ApplyVoiceSetting()
@@ -67,6 +68,14 @@ public partial class MainWindow : Window
         _exiting = true;
         Application.Current.Shutdown();
     }
+
+    public void OpenSettings()
+    {
+        ShowFromTray();
+        new SettingsWindow { Owner = this }.ShowDialog();
+    }
+
+    private void Settings_Click(object sender, RoutedEventArgs e) => OpenSettings();
 
     private void Ruler_Click(object sender, RoutedEventArgs e) => new RulerWindow().Show();
 

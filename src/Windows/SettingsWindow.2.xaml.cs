@@ -244,7 +244,7 @@ public partial class SettingsWindow : Window
         s.OcrTranslationTarget = SelectedTag(OcrTranslationTargetBox, "es");
         s.MinimizeToTray = TrayBox.IsChecked == true;
         s.EnableLocalDiagnosticLog = DiagnosticLogBox.IsChecked == true;
-        s.ShowPalentinoCharacter = ShowPalentinoCharacterBox.IsChecked == true;
+        s.ShowSyvaniaCharacter = ShowSyvaniaCharacterBox.IsChecked == true;
         s.EnableOriginalHotkey = OriginalHotkeyBox.IsChecked == true;
         s.EnablePrintScreenHotkeys = PrintScreenHotkeyBox.IsChecked == true;
         s.RegionHotkey = HotkeyService.NormalizeChord(RegionHotkeyBox.Text, s.RegionHotkey);
@@ -340,7 +340,7 @@ public partial class SettingsWindow : Window
     private void GeneralSetting_Click(object sender, RoutedEventArgs e)
     {
         if (_loadingValues || !IsLoaded) return;
-        App.Settings.Current.ShowPalentinoCharacter = ShowPalentinoCharacterBox.IsChecked == true;
+        App.Settings.Current.ShowSyvaniaCharacter = ShowSyvaniaCharacterBox.IsChecked == true;
         (Owner as MainWindow)?.ApplySettingsLivePreview(false);
     }
 }

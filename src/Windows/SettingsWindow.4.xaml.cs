@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using ScreenShotPro.Services;
-using ScreenShotPro.Utils;
 using ScreenShotPro;
 
 namespace ScreenShotPro.Windows;
@@ -111,7 +110,7 @@ public partial class SettingsWindow : Window
                 SelectTag(DatePositionBox, value, "BottomLeft");
                 if (!value.Equals("Manual", StringComparison.OrdinalIgnoreCase))
                 {
-                    var (x, y) = GetOffsetForPosition(value);
+                    var (x, y) = QuickOutputOffset(value);
                     DateOffsetXBox.Text = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     DateOffsetYBox.Text = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
@@ -121,7 +120,7 @@ public partial class SettingsWindow : Window
                 SelectTag(LogoPositionBox, value, "BottomRight");
                 if (!value.Equals("Manual", StringComparison.OrdinalIgnoreCase))
                 {
-                    var (x, y) = GetOffsetForPosition(value);
+                    var (x, y) = QuickOutputOffset(value);
                     LogoOffsetXBox.Text = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     LogoOffsetYBox.Text = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }

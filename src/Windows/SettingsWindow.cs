@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using ScreenShotPro.Dialogs;
 using ScreenShotPro.Helpers;
 using ScreenShotPro.Models;
 using ScreenShotPro.Services;

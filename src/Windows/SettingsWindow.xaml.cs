@@ -103,7 +103,7 @@ namespace ScreenShotPro.Windows
             UpdateActiveThemeText(new AppSettings { AppTheme = s.AppTheme, FollowWindowsTheme = s.FollowWindowsTheme });
             StartupBox.IsChecked = s.StartWithWindows; TrayBox.IsChecked = s.MinimizeToTray;
             DiagnosticLogBox.IsChecked = s.EnableLocalDiagnosticLog;
-            ShowPalentinoCharacterBox.IsChecked = s.ShowPalentinoCharacter;
+            ShowSyvaniaCharacterBox.IsChecked = s.ShowSyvaniaCharacter;
             MicrophoneAccessBox.IsChecked = s.MicrophoneAccessEnabled;
             ReadAfterCaptureBox.IsChecked = s.ReadAloudAfterCapture;
             ReadQuickActionBox.IsChecked = s.ReadAloudShowQuickAction;
