@@ -352,6 +352,7 @@ public partial class EditorWindow : Window
         CreateButton(insertRow, "Clear", Clear_Click);
 
         Content = root;
+        FillEditorOptions();
     }
 
     private static Button CreateButton(Panel panel, string text, RoutedEventHandler handler)

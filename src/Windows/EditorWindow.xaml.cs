@@ -11,7 +11,7 @@ namespace ScreenShotPro.Windows;
 
 public partial class EditorWindow : Window
 {
-    private enum Tool { Select, Text, Memo, Arrow, Line, Rectangle, Ellipse, Callout, Stamp, Step, Draw, Highlighter }
+    private enum Tool { Select, Text, Memo, Arrow, ArrowHalfOval, ArrowHalfOvalDown, Line, Rectangle, Ellipse, Callout, Stamp, Step, Draw, Highlight }
     private Tool _tool = Tool.Select;
     private Polyline? _stroke;
     private Point _creationStart;
@@ -23,7 +23,7 @@ public partial class EditorWindow : Window
     private readonly Stack<EditorAction> _redo = [];
     private readonly Dictionary<DesignerItem, DesignerState> _interactionStart = [];
     private readonly HashSet<DesignerItem> _selectedItems = [];
-    private readonly BitmapSource _source;
+    private BitmapSource _source;
     private readonly Rect _configuredMarksArea;
     private DesignerItem? _selected;
     private int _number = 1;
