@@ -40,4 +40,28 @@ public static class HotkeyService
         if (part == "PRINTSCREEN") return true;
         return part.Length is 2 or 3 && part[0] == 'F' && int.TryParse(part[1..], out var n) && n is >= 1 and <= 24 && part[1] != '0';
     }
+
+    /// <summary>
+    /// ¿Las teclas pulsadas forman exactamente este atajo? <paramref name="pressedModifiers"/> usa LCTRL/RCTRL para cada Ctrl
+    /// y ALT, SHIFT, WIN para los demás; un modificador pulsado que el atajo no lleva impide la coincidencia.
+    /// </summary>
+    public static bool Matches(string chord, IReadOnlySet<string> pressedModifiers, string key)
+    {
+        if (!TryParse(chord, out var modifiers, out var chordKey) || chordKey != key) return false;
+        bool left = pressedModifiers.Contains("LCTRL"), right = pressedModifiers.Contains("RCTRL");
+        bool ctrlOk = modifiers.Contains("RCTRL") ? right && (!left || modifiers.Contains("LCTRL") || modifiers.Contains("CTRL"))
+            : modifiers.Contains("LCTRL") ? left && (!right || modifiers.Contains("CTRL"))
+            : modifiers.Contains("CTRL") ? left || right
+            : !left && !right;
+        return ctrlOk && new[] { "ALT", "SHIFT", "WIN" }.All(m => modifiers.Contains(m) == pressedModifiers.Contains(m));
+    }
+
+    /// <summary>Nombre de tecla de un código virtual de Windows, o null si no puede formar parte de un atajo.</summary>
+    public static string? KeyName(int virtualKey) => virtualKey switch
+    {
+        >= 0x41 and <= 0x5A or >= 0x30 and <= 0x39 => ((char)virtualKey).ToString(),
+        >= 0x70 and <= 0x87 => "F" + (virtualKey - 0x6F),
+        0x2C => "PRINTSCREEN",
+        _ => null
+    };
 }

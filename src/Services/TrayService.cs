@@ -8,6 +8,13 @@ namespace ScreenShotPro.Services;
 /// </summary>
 public sealed class TrayService : IDisposable
 {
+    private static readonly (string Text, string Mode)[] CaptureActions =
+    {
+        ("Capturar área", "Region"), ("Repetir última región", "RepeatRegion"), ("Captura inteligente", "Smart"),
+        ("Ventana activa", "ActiveWindow"), ("Monitor", "CurrentMonitor"), ("Escritorio completo", "AllScreens"),
+        ("Captura temporizada", "Timed"), ("Captura larga / desplazamiento", "Long")
+    };
+
     private readonly Forms.NotifyIcon _icon;
     private readonly Windows.MainWindow _main;
 
@@ -21,7 +28,7 @@ public sealed class TrayService : IDisposable
             Visible = true,
             ContextMenuStrip = new Forms.ContextMenuStrip()
         };
-        _icon.DoubleClick += (_, _) => _main.ShowFromTray();
+        _icon.DoubleClick += (_, _) => _main.RunCapture(App.Settings.Current.TrayDoubleClickAction);
         RefreshLanguage();
     }
 
@@ -29,6 +36,10 @@ public sealed class TrayService : IDisposable
     {
         var menu = _icon.ContextMenuStrip!;
         menu.Items.Clear();
+        foreach (var (text, mode) in CaptureActions)
+            menu.Items.Add(LocalizationService.T(text), null, (_, _) => _main.RunCapture(mode));
+        menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add(LocalizationService.T("Biblioteca de Capturas"), null, (_, _) => _main.OpenLibrary());
         menu.Items.Add(LocalizationService.T("Abrir programa"), null, (_, _) => _main.ShowFromTray());
         menu.Items.Add(LocalizationService.T("Preferencias"), null, (_, _) => _main.OpenSettings());
         menu.Items.Add(new Forms.ToolStripSeparator());
