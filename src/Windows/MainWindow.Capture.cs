@@ -25,7 +25,10 @@ public partial class MainWindow
 
     private void TimedModeBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (IsLoaded && TimedModeBox.SelectedItem is ComboBoxItem { Tag: string mode }) App.Settings.Current.TimedCaptureMode = mode;
+        if (!IsLoaded || TimedModeBox.SelectedItem is not ComboBoxItem { Tag: string mode } || mode == App.Settings.Current.TimedCaptureMode) return;
+        App.Settings.Current.TimedCaptureMode = mode;
+        try { App.Settings.Save(); }
+        catch (IOException ex) { DiagnosticLog.Write("No se pudo guardar el modo de captura temporizada.", ex); }
     }
 
     /// <summary>Ejecuta un modo de captura (botones, bandeja, atajos): Region, RepeatRegion, Smart, ActiveWindow, CurrentMonitor, AllScreens, Timed, Long u OpenMain.</summary>

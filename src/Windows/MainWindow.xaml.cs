@@ -31,7 +31,6 @@ public partial class MainWindow : Window
             LocalizationService.Apply(this);
             ApplySettingsLivePreview(forceAppearance: true);
             ApplyVoiceSetting();
-            RefreshHistory();
         };
         Closing += OnClosing;
         Closed += (_, _) => { _hotkeys.Dispose(); StopVoice(); };
