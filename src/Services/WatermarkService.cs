@@ -49,15 +49,19 @@ public static class WatermarkService
         return new Point(x, y);
     }
 
+    /// <summary>La fecha y hora actuales con el formato configurado, o el predeterminado si ese formato no es válido.</summary>
+    public static string FormattedNow(string format)
+    {
+        try { return DateTime.Now.ToString(format, CultureInfo.CurrentCulture); }
+        catch (FormatException) { return DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture); }
+    }
+
     private static void DrawMarks(DrawingContext dc, double width, double height, AppSettings s, bool logo)
     {
         Rect? dateBox = null;
         if (s.AddDateTime)
         {
-            string value;
-            try { value = DateTime.Now.ToString(s.DateTimeFormat, CultureInfo.CurrentCulture); }
-            catch (FormatException) { value = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture); }
-            dateBox = DrawLabel(dc, value, s.DateTimePosition, width, height, s.DateTimeOffsetX, s.DateTimeOffsetY, s, null);
+            dateBox = DrawLabel(dc, FormattedNow(s.DateTimeFormat), s.DateTimePosition, width, height, s.DateTimeOffsetX, s.DateTimeOffsetY, s, null);
         }
         if (!string.IsNullOrWhiteSpace(s.WatermarkText))
         {
@@ -89,15 +93,10 @@ public static class WatermarkService
 
     private static void DrawLogo(DrawingContext dc, double width, double height, AppSettings s)
     {
-        BitmapImage image;
+        BitmapSource image;
         try
         {
-            image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.UriSource = new Uri(Path.GetFullPath(s.LogoPath));
-            image.EndInit();
-            image.Freeze();
+            image = ImageFileService.Load(s.LogoPath);
         }
         catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
         {

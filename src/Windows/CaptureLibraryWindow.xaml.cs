@@ -98,13 +98,7 @@ public partial class CaptureLibraryWindow : Window
     {
         var path = CaptureLibraryService.ResolvePath(item);
         if (!File.Exists(path)) { MessageBox.Show(LocalizationService.T("El archivo de la captura ya no existe."), "ScreenShot PRO"); return null; }
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.UriSource = new Uri(path);
-        image.EndInit();
-        image.Freeze();
-        return image;
+        return ImageFileService.Load(path);
     }
 
     private void OpenEditor_Click(object sender, RoutedEventArgs e)

@@ -316,12 +316,7 @@ public partial class EditorWindow
         if (dialog.ShowDialog(this) != true) return;
         try
         {
-            var bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.UriSource = new Uri(dialog.FileName);
-            bitmap.EndInit();
-            bitmap.Freeze();
+            var bitmap = ImageFileService.Load(dialog.FileName);
             double scale = Math.Min(1, Math.Min(_source.PixelWidth * 0.5 / bitmap.PixelWidth, _source.PixelHeight * 0.5 / bitmap.PixelHeight));
             AddDesigner(new Image { Source = bitmap, Stretch = Stretch.Fill }, 30, 30, bitmap.PixelWidth * scale, bitmap.PixelHeight * scale);
         }
@@ -342,15 +337,9 @@ public partial class EditorWindow
 
     private void AddDate_Click(object s, RoutedEventArgs e)
     {
-        var payload = TextPayload(FormattedNow(), SelectedBrush(), 24, Brushes.Transparent);
+        var payload = TextPayload(WatermarkService.FormattedNow(App.Settings.Current.DateTimeFormat), SelectedBrush(), 24, Brushes.Transparent);
         var size = Measure(payload);
         AddDesigner(payload, 30, 30, size.Width, size.Height);
-    }
-
-    private static string FormattedNow()
-    {
-        try { return DateTime.Now.ToString(App.Settings.Current.DateTimeFormat, CultureInfo.CurrentCulture); }
-        catch (FormatException) { return DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture); }
     }
 
     private static SolidColorBrush BrushOf(string hex, Color fallback)
@@ -387,7 +376,7 @@ public partial class EditorWindow
     private DesignerItem InsertConfiguredDate()
     {
         var s = App.Settings.Current;
-        var payload = TextPayload(FormattedNow(), BrushOf(s.DateTimeTextColor, Colors.White), Math.Clamp(s.DateTimeFontSize, 8, 200),
+        var payload = TextPayload(WatermarkService.FormattedNow(App.Settings.Current.DateTimeFormat), BrushOf(s.DateTimeTextColor, Colors.White), Math.Clamp(s.DateTimeFontSize, 8, 200),
             s.DateTimeBackgroundEnabled ? BrushOf(s.DateTimeBackgroundColor, Color.FromArgb(150, 0, 0, 0)) : Brushes.Transparent);
         payload.Padding = new Thickness(Math.Max(0, s.DateTimePadding));
         payload.CornerRadius = new CornerRadius(s.DateTimeCornerRadius);
@@ -409,12 +398,7 @@ public partial class EditorWindow
     {
         var s = App.Settings.Current;
         if (!File.Exists(s.LogoPath)) { EditorStatus.Text = LocalizationService.T("No hay un logotipo configurado."); return null; }
-        var bitmap = new BitmapImage();
-        bitmap.BeginInit();
-        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-        bitmap.UriSource = new Uri(System.IO.Path.GetFullPath(s.LogoPath));
-        bitmap.EndInit();
-        bitmap.Freeze();
+        var bitmap = ImageFileService.Load(s.LogoPath);
         double width = Math.Max(8, s.LogoWidth), height = width * bitmap.PixelHeight / Math.Max(1, bitmap.PixelWidth);
         var image = new Image { Source = bitmap, Stretch = Stretch.Fill, Opacity = Math.Clamp(s.LogoOpacity, 0.05, 1) };
         var item = PlaceMark(image, new Size(width, height), s.LogoPosition, s.LogoOffsetX, s.LogoOffsetY);

@@ -162,13 +162,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.UriSource = new Uri(Path.GetFullPath(path));
-            image.EndInit();
-            image.Freeze();
-            return image;
+            return ImageFileService.Load(path);
         }
         catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
         {
