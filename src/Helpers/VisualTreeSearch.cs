@@ -13,9 +13,9 @@ public static class VisualTreeSearch
         while (current != null)
         {
             if (current is T match) return match;
-            current = current is Visual or System.Windows.Media.Media3D.Visual3D
-                ? VisualTreeHelper.GetParent(current)
-                : LogicalTreeHelper.GetParent(current);
+            // Un popup (la lista de un ComboBox) no tiene padre visual en su raíz: se sigue por el lógico.
+            var parent = current is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(current) : null;
+            current = parent ?? LogicalTreeHelper.GetParent(current);
         }
         return null;
     }

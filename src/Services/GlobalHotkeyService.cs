@@ -16,11 +16,18 @@ public sealed class GlobalHotkeyService : IDisposable
     [DllImport("user32.dll")] private static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
     [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int key);
     [DllImport("kernel32.dll")] private static extern IntPtr GetModuleHandle(string? name);
+    [StructLayout(LayoutKind.Sequential)] private struct MSG { public IntPtr hwnd; public uint message; public IntPtr wParam, lParam; public uint time; public int x, y; }
+    [DllImport("user32.dll")] private static extern int GetMessage(out MSG msg, IntPtr hwnd, uint min, uint max);
+    [DllImport("user32.dll")] private static extern bool PostThreadMessage(uint thread, uint msg, IntPtr wParam, IntPtr lParam);
+    [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
     private const int WhKeyboardLl = 13, WmKeyDown = 0x100, WmSysKeyDown = 0x104;
+    private const uint WmQuit = 0x12;
 
     private readonly HookProc _proc;
     private readonly Action<Action> _dispatch;
     private IntPtr _hook;
+    private Thread? _thread;
+    private uint _threadId;
     private IReadOnlyList<(string Chord, Action Action)> _bindings = Array.Empty<(string, Action)>();
 
     /// <param name="dispatch">Ejecuta la acción fuera del gancho (en el hilo de la interfaz).</param>
@@ -33,10 +40,23 @@ public sealed class GlobalHotkeyService : IDisposable
     public void SetBindings(IEnumerable<(string Chord, Action Action)> bindings)
     {
         _bindings = bindings.Where(b => !string.IsNullOrWhiteSpace(b.Chord)).ToList();
-        if (_bindings.Count > 0 && _hook == IntPtr.Zero)
+        if (_bindings.Count > 0 && _thread == null)
         {
-            using var module = Process.GetCurrentProcess().MainModule;
-            _hook = SetWindowsHookEx(WhKeyboardLl, _proc, GetModuleHandle(module?.ModuleName), 0);
+            // El gancho vive en un hilo propio con su bucle de mensajes: si el hilo de la interfaz está ocupado
+            // (codificar una captura, la Biblioteca), Windows no lo retira por tiempo de espera.
+            using var ready = new ManualResetEventSlim();
+            _thread = new Thread(() =>
+            {
+                _threadId = GetCurrentThreadId();
+                using (var module = Process.GetCurrentProcess().MainModule)
+                    _hook = SetWindowsHookEx(WhKeyboardLl, _proc, GetModuleHandle(module?.ModuleName), 0);
+                ready.Set();
+                while (GetMessage(out _, IntPtr.Zero, 0, 0) > 0) { }
+                if (_hook != IntPtr.Zero) UnhookWindowsHookEx(_hook);
+                _hook = IntPtr.Zero;
+            }) { IsBackground = true, Name = "Atajos globales" };
+            _thread.Start();
+            ready.Wait();
         }
         else if (_bindings.Count == 0) Dispose();
     }
@@ -74,7 +94,9 @@ public sealed class GlobalHotkeyService : IDisposable
 
     public void Dispose()
     {
-        if (_hook != IntPtr.Zero) UnhookWindowsHookEx(_hook);
-        _hook = IntPtr.Zero;
+        if (_thread == null) return;
+        PostThreadMessage(_threadId, WmQuit, IntPtr.Zero, IntPtr.Zero);
+        _thread.Join();
+        _thread = null;
     }
 }

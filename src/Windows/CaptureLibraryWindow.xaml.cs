@@ -19,8 +19,6 @@ public partial class CaptureLibraryWindow : Window
         Loaded += (_, _) =>
         {
             LocalizationService.Apply(this);
-            if (!App.Settings.Current.CaptureLibraryEnabled)
-                StatsText.Text = LocalizationService.T("La Biblioteca está desactivada en Preferencias: las nuevas capturas no se añaden.");
             SourceBox.Items.Add(new ComboBoxItem { Content = LocalizationService.T("Todos los orígenes"), Tag = "" });
             foreach (var source in CaptureLibraryService.GetSources())
                 SourceBox.Items.Add(new ComboBoxItem { Content = LocalizationService.T(source), Tag = source });
@@ -50,6 +48,8 @@ public partial class CaptureLibraryWindow : Window
             var (png, jpeg, gif, other) = CaptureLibraryService.GetTypeStats();
             StatsText.Text = LocalizationService.F("{0} capturas · {1:0.#} MB · PNG {2} · JPEG {3} · GIF {4} · otros {5} · mostrando {6}",
                 count, bytes / 1024d / 1024d, png, jpeg, gif, other, ((IReadOnlyList<CaptureLibraryItem>)ItemsList.ItemsSource).Count);
+            if (!App.Settings.Current.CaptureLibraryEnabled)
+                StatsText.Text = LocalizationService.T("La Biblioteca está desactivada en Preferencias: las nuevas capturas no se añaden.") + " " + StatsText.Text;
         }
         catch (Exception ex)
         {

@@ -40,7 +40,7 @@ public partial class MainWindow
         bool wasVisible = IsVisible && WindowState != WindowState.Minimized;
         try
         {
-            if (wasVisible) { Hide(); await Task.Delay(250); }
+            await HideForCaptureAsync(wasVisible);
             if (mode == "Timed")
             {
                 await CountdownAsync(App.Settings.Current.CaptureDelaySeconds);
@@ -58,6 +58,15 @@ public partial class MainWindow
             MessageBox.Show(LocalizationService.T("No se pudo completar la captura.") + "\n" + ex.Message, "ScreenShot PRO", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally { _capturing = false; }
+    }
+
+    /// <summary>Quita de la pantalla la ventana principal y las barras rápidas de capturas anteriores, que son topmost.</summary>
+    private async Task HideForCaptureAsync(bool wasVisible)
+    {
+        var bars = Application.Current.Windows.OfType<QuickCaptureBar>().ToList();
+        bars.ForEach(bar => bar.Close());
+        if (wasVisible) Hide();
+        if (wasVisible || bars.Count > 0) await Task.Delay(250);
     }
 
     private static async Task CountdownAsync(int seconds)
@@ -317,7 +326,7 @@ public partial class MainWindow
     {
         var s = App.Settings.Current;
         bool wasVisible = IsVisible && WindowState != WindowState.Minimized;
-        if (wasVisible) { Hide(); await Task.Delay(250); }
+        await HideForCaptureAsync(wasVisible);
         var (image, source) = await GrabAsync(target is "CurrentMonitor" or "AllScreens" or "ActiveWindow" ? target : "CurrentMonitor");
         if (image is null) { if (wasVisible) ShowFromTray(); return; }
         AfterCapture(image, source, wasVisible);
