@@ -19,6 +19,9 @@ public partial class App : Application
             args.Handled = true;
         };
 
+        // Cada ventana se traduce al cargarse, también las que no llaman a LocalizationService.Apply.
+        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) => LocalizationService.Apply((Window)sender)));
+
         Settings = new SettingsService();
         LocalizationService.Initialize(Settings.Current.Language);
         ThemeService.Apply(Settings.Current);

@@ -27,7 +27,8 @@ public static class HotkeyService
             if (single != null || !IsKey(part)) return false;
             single = part;
         }
-        if (single == null) return false;
+        // Una letra o un número solos se escribirían en cualquier parte: solo PRINTSCREEN y las F valen sin modificador.
+        if (single == null || found.Count == 0 && single.Length == 1) return false;
 
         modifiers = ModifierOrder.Where(found.Contains).ToArray();
         key = single;

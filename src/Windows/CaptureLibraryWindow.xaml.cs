@@ -18,7 +18,6 @@ public partial class CaptureLibraryWindow : Window
         InitializeComponent();
         Loaded += (_, _) =>
         {
-            LocalizationService.Apply(this);
             SourceBox.Items.Add(new ComboBoxItem { Content = LocalizationService.T("Todos los orígenes"), Tag = "" });
             foreach (var source in CaptureLibraryService.GetSources())
                 SourceBox.Items.Add(new ComboBoxItem { Content = LocalizationService.T(source), Tag = source });

@@ -35,7 +35,6 @@ public partial class ColorPickerWindow : Window
         HexBox.Text = TryParse(hex, out _) ? hex.Trim() : "#EF4444";
         Loaded += (_, _) =>
         {
-            LocalizationService.Apply(this);
             HexBox.Focus();
             HexBox.SelectAll();
         };

@@ -10,7 +10,6 @@ public partial class LicenseWindow : Window
         InitializeComponent();
         Title = thirdParty ? "Licencias de terceros" : "Licencia";
         LicenseText.Text = thirdParty ? LicenseService.ReadThirdParty() : LicenseService.ReadLicense();
-        Loaded += (_, _) => LocalizationService.Apply(this);
     }
 
     private void Copy_Click(object sender, RoutedEventArgs e)

@@ -28,7 +28,6 @@ public partial class MainWindow : Window
         _hotkeys = new GlobalHotkeyService(action => Dispatcher.BeginInvoke(action));
         Loaded += (_, _) =>
         {
-            LocalizationService.Apply(this);
             ApplySettingsLivePreview(forceAppearance: true);
             ApplyVoiceSetting();
         };
@@ -53,6 +52,7 @@ public partial class MainWindow : Window
         TimedModeBox.SelectedItem = TimedModeBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, settings.TimedCaptureMode)) ?? TimedModeBox.Items[0];
         RegisterHotkeys();
         RefreshHistory();
+        if (restoreSavedSettings) ApplyVoiceSetting();
     }
 
     private void RegisterHotkeys()

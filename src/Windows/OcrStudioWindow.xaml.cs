@@ -26,7 +26,6 @@ public partial class OcrStudioWindow : Window
         LayoutBox.IsChecked = settings.OcrAutoLayoutForReading;
         Loaded += async (_, _) =>
         {
-            LocalizationService.Apply(this);
             await RecognizeAsync();
         };
     }

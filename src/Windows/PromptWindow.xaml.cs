@@ -28,7 +28,6 @@ public partial class PromptWindow : Window
         }
         Loaded += (_, _) =>
         {
-            LocalizationService.Apply(this);
             ValueBox.Focus();
             ValueBox.SelectAll();
         };

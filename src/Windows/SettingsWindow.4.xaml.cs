@@ -97,10 +97,13 @@ public partial class SettingsWindow : Window
     private void PositionAssistant_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: string selection } || string.IsNullOrWhiteSpace(selection)) return;
-        var parts = selection.Split('|', 2);
+        var parts = selection.Split(':', 2);
         if (parts.Length != 2) return;
         var target = parts[0];
         var value = parts[1];
+        // "Reset": se mantiene la posición elegida y solo vuelven sus desplazamientos.
+        if (value.Equals("Reset", StringComparison.OrdinalIgnoreCase))
+            value = target.Equals("Logo", StringComparison.OrdinalIgnoreCase) ? SelectedTag(LogoPositionBox, "BottomRight") : SelectedTag(DatePositionBox, "BottomLeft");
 
         _loadingValues = true;
         try

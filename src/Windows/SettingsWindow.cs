@@ -41,6 +41,8 @@ public partial class SettingsWindow : Window
         {
             if (_saved)
             {
+                // Abierta desde IA Visual o la barra rápida, el dueño no es la ventana principal: también ella aplica lo guardado.
+                (Application.Current.MainWindow as MainWindow)?.ApplySettingsLivePreview(restoreSavedSettings: true);
                 return;
             }
 

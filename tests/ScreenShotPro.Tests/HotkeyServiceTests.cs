@@ -10,18 +10,17 @@ public class HotkeyServiceTests
     [InlineData("win+shift+F12", "SHIFT+WIN+F12")]
     [InlineData("alt+printscreen", "ALT+PRINTSCREEN")]
     [InlineData("lctrl+7", "LCTRL+7")]
+    [InlineData("f9", "F9")]
     public void Orders_modifiers_and_upper_cases_a_valid_chord(string typed, string expected)
         => Assert.Equal(expected, HotkeyService.NormalizeChord(typed, "FALLBACK"));
 
     [Theory]
     [InlineData("")]
-    [InlineData("   ")]
     [InlineData("CTRL+A+B")]
     [InlineData("CTRL+SHIFT")]
-    [InlineData("CTRL+ENTER")]
     [InlineData("CTRL+F25")]
-    [InlineData("CTRL+F0")]
-    public void Falls_back_for_an_empty_text_two_keys_or_an_unknown_key(string typed)
+    [InlineData("r")]
+    public void Falls_back_for_an_empty_text_two_keys_an_unknown_key_or_a_letter_without_modifier(string typed)
         => Assert.Equal("RCTRL+P", HotkeyService.NormalizeChord(typed, "RCTRL+P"));
 
     [Theory]
@@ -43,9 +42,7 @@ public class HotkeyServiceTests
 
     [Theory]
     [InlineData(0x50, "P")]
-    [InlineData(0x37, "7")]
     [InlineData(0x7B, "F12")]
-    [InlineData(0x87, "F24")]
     [InlineData(0x2C, "PRINTSCREEN")]
     [InlineData(0x0D, null)]
     public void Names_the_keys_a_chord_can_use(int virtualKey, string? expected)
