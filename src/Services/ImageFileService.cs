@@ -20,7 +20,10 @@ public static class ImageFileService
 
     public static void Save(BitmapSource image, string path)
     {
-        BitmapEncoder encoder = Path.GetExtension(path).ToLowerInvariant() switch
+        var extension = Path.GetExtension(path).ToLowerInvariant();
+        // JPEG, GIF y BMP no guardan la transparencia (esquinas redondeadas, sombra): se aplanan sobre blanco.
+        if (extension is ".jpg" or ".jpeg" or ".gif" or ".bmp") image = PdfExportService.FlattenOnWhite(image);
+        BitmapEncoder encoder = extension switch
         {
             ".jpg" or ".jpeg" => new JpegBitmapEncoder { QualityLevel = Math.Clamp(App.Settings.Current.JpegQuality, 1, 100) },
             ".gif" => new GifBitmapEncoder(),

@@ -249,6 +249,17 @@ public static class PdfExportService
 
     private static byte[] EncodeJpegOnWhite(BitmapSource source, int quality)
     {
+        var rtb = FlattenOnWhite(source);
+        var encoder = new WinMedia.Imaging.JpegBitmapEncoder { QualityLevel = quality };
+        encoder.Frames.Add(WinMedia.Imaging.BitmapFrame.Create(rtb));
+        using var ms = new MemoryStream();
+        encoder.Save(ms);
+        return ms.ToArray();
+    }
+
+    /// <summary>La imagen sobre fondo blanco, para los formatos sin transparencia.</summary>
+    internal static BitmapSource FlattenOnWhite(BitmapSource source)
+    {
         var width = Math.Max(1, source.PixelWidth);
         var height = Math.Max(1, source.PixelHeight);
         var visual = new WinMedia.DrawingVisual();
@@ -260,11 +271,7 @@ public static class PdfExportService
         var rtb = new WinMedia.Imaging.RenderTargetBitmap(width, height, 96, 96, WinMedia.PixelFormats.Pbgra32);
         rtb.Render(visual);
         rtb.Freeze();
-        var encoder = new WinMedia.Imaging.JpegBitmapEncoder { QualityLevel = quality };
-        encoder.Frames.Add(WinMedia.Imaging.BitmapFrame.Create(rtb));
-        using var ms = new MemoryStream();
-        encoder.Save(ms);
-        return ms.ToArray();
+        return rtb;
     }
 
     private static byte[] EncodeLosslessRgbOnWhite(BitmapSource source)

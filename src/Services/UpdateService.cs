@@ -14,13 +14,9 @@ public static partial class UpdateService
     public static async Task<(string? latest, bool available)> CheckAsync()
     {
         var page = await Http.GetStringAsync(ProjectPageUrl).ConfigureAwait(false);
-        Version? latest = null;
-        foreach (Match match in PublishedVersion().Matches(page))
-        {
-            if (Version.TryParse(match.Groups[1].Value, out var found) && (latest == null || found > latest))
-                latest = found;
-        }
-        if (latest == null) return (null, false);
+        // La primera versión que sigue a "ScreenShot PRO": otras versiones de la página (.NET, Windows) no cuentan.
+        var match = PublishedVersion().Match(page);
+        if (!match.Success || !Version.TryParse(match.Groups[1].Value, out var latest)) return (null, false);
 
         var current = typeof(UpdateService).Assembly.GetName().Version ?? new Version(0, 0);
         return (latest.ToString(), Normalize(latest) > Normalize(current));
@@ -28,6 +24,6 @@ public static partial class UpdateService
 
     private static Version Normalize(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
 
-    [GeneratedRegex(@"(?:versi[oó]n|version|\bv)\s*:?\s*(\d+\.\d+(?:\.\d+)?)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"ScreenShot PRO.*?(\d+\.\d+(?:\.\d+)?)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline)]
     private static partial Regex PublishedVersion();
 }

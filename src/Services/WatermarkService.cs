@@ -128,12 +128,13 @@ public static class WatermarkService
         double w = source.PixelWidth, h = source.PixelHeight;
         double thickness = Math.Clamp(s.FrameThickness, 0, 60);
         bool glow = s.FrameGlow || style == "Neon";
-        double outer = Math.Max(s.FrameShadow ? 18 : 0, glow ? Math.Clamp(s.FrameGlowSize, 0, 80) : 0);
+        double outer = Math.Round(Math.Max(s.FrameShadow ? 18 : 0, glow ? Math.Clamp(s.FrameGlowSize, 0, 80) : 0));
         bool chrome = style is "Windows11" or "MacOS" or "Browser";
         double chromeHeight = chrome ? Math.Clamp(s.FrameChromeHeight, 20, 120) : 0;
         double inset = outer + Math.Max(0, s.FramePadding) + thickness;
         if (chrome) inset = Math.Max(inset, outer + thickness + chromeHeight);
         if (style == "Polaroid") inset = Math.Max(inset, outer + 24);
+        inset = Math.Ceiling(inset); // La captura queda en píxeles enteros: sin remuestreo a medio píxel.
         bool caption = style == "Polaroid";
         double bottomExtra = caption ? Math.Max(48, inset * 2) : 0;
         double newW = w + inset * 2, newH = h + inset * 2 + bottomExtra;

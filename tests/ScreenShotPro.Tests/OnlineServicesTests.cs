@@ -29,8 +29,8 @@ public class OnlineServicesTests
     }
 
     [Theory]
-    [InlineData("<h2>ScreenShot PRO</h2><p>Versión 9.2.1 · descarga portable</p>", "9.2.1", true)]
-    [InlineData("<p>Version: 1.0.0</p><p>Versión 0.9 anterior</p>", "1.0.0", false)]
+    [InlineData("<p>.NET versión 8.0</p><h2>ScreenShot PRO</h2><p>Versión 5.28.0 · descarga portable</p><p>Windows 11 versión 24.2</p>", "5.28.0", true)]
+    [InlineData("<p>Windows 11 versión 24.2</p><h2>ScreenShot PRO 5.27.0</h2><p>Versión 5.26 anterior</p>", "5.27.0", false)]
     [InlineData("<p>Página en mantenimiento</p>", null, false)]
     public async Task Update_check_compares_the_published_version_with_this_one(string page, string? latest, bool available)
     {
