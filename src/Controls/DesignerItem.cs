@@ -160,10 +160,14 @@ public sealed class DesignerItem : ContentControl
         double newHeight = corner.StartsWith('T') ? height - dy : height + dy;
         newWidth = Math.Max(MinSize, newWidth);
         newHeight = Math.Max(MinSize, newHeight);
-        if (corner.EndsWith('L')) left += width - newWidth;
-        if (corner.StartsWith('T')) top += height - newHeight;
-        Canvas.SetLeft(this, left);
-        Canvas.SetTop(this, top);
+        // La esquina opuesta se queda donde está en pantalla, también con el objeto girado (gira sobre su centro).
+        bool anchorRight = corner.EndsWith('L'), anchorBottom = corner.StartsWith('T');
+        Point Anchor(double l, double t, double w, double h)
+            => new Point(l + w / 2, t + h / 2) + _rotation.Value.Transform(new Vector((anchorRight ? w : 0) - w / 2, (anchorBottom ? h : 0) - h / 2));
+        var anchor = Anchor(left, top, width, height);
+        var offset = Anchor(0, 0, newWidth, newHeight);
+        Canvas.SetLeft(this, anchor.X - offset.X);
+        Canvas.SetTop(this, anchor.Y - offset.Y);
         Width = newWidth;
         Height = newHeight;
         Refresh();

@@ -313,6 +313,8 @@ public partial class EditorWindow : Window
         var family = (FontFamilyBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Segoe UI";
         var weight = BoldBox.IsChecked == true ? FontWeights.Bold : FontWeights.Normal;
         var style = ItalicBox.IsChecked == true ? FontStyles.Italic : FontStyles.Normal;
+        var alignment = Enum.TryParse<TextAlignment>((TextAlignmentBox.SelectedItem as ComboBoxItem)?.Tag?.ToString(), out var chosen) ? chosen : TextAlignment.Left;
+        var underline = UnderlineBox.IsChecked == true ? TextDecorations.Underline : null;
         bool applied = false;
 
         void Apply(TextBlock text)
@@ -320,6 +322,8 @@ public partial class EditorWindow : Window
             text.FontFamily = new FontFamily(family);
             text.FontWeight = weight;
             text.FontStyle = style;
+            text.TextAlignment = alignment;
+            text.TextDecorations = underline;
             applied = true;
         }
 

@@ -170,7 +170,7 @@ public partial class EditorWindow : Window
         };
         EditorScroll.Content = SurfaceHost;
 
-        BaseImage = new WpfImage { Stretch = Stretch.None };
+        BaseImage = new WpfImage { Stretch = Stretch.Fill };
         EditorSurface.Children.Add(BaseImage);
 
         ObjectCanvas = new Canvas { Background = WpfBrushes.Transparent };
@@ -289,6 +289,7 @@ public partial class EditorWindow : Window
         var textOptions = AddSection(properties, TextOptionsPanel);
         AddCaption(textOptions, "Font size");
         FontSizeBox = AddControl(textOptions, new ComboBox { Margin = new Thickness(0, 2, 0, 2) });
+        FontSizeBox.SelectionChanged += (s, e) => { if (!_syncingProperties) ApplyFontSize_Click(s, e); };
         AddCaption(textOptions, "Font");
         FontFamilyBox = AddControl(textOptions, new ComboBox { Margin = new Thickness(0, 2, 0, 2) });
         var fontStyleRow = AddControl(textOptions, new WrapPanel());

@@ -236,15 +236,13 @@ public partial class EditorWindow
         if (picker.ShowDialog() != true) return;
         var color = (Color)ColorConverter.ConvertFromString(picker.ColorHex);
         var brush = new SolidColorBrush(color);
-        var text = picker.StampText.Trim().ToUpperInvariant();
-        if (picker.IncludeDate) text += " · " + DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture);
-        bool solid = picker.StampStyle == "Solid";
+        // El selector ya añade la fecha y las mayúsculas elegidas.
         var payload = new Border
         {
             Tag = "Stamp", BorderBrush = brush, BorderThickness = new Thickness(4),
-            CornerRadius = new CornerRadius(picker.StampStyle == "Rounded" ? 28 : 8), Padding = new Thickness(16, 8, 16, 8),
-            Background = solid ? brush : new SolidColorBrush(Color.FromArgb(20, color.R, color.G, color.B)),
-            Child = new TextBlock { Text = text, Foreground = solid ? Brushes.White : brush, FontSize = 32, FontWeight = FontWeights.Black, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
+            CornerRadius = new CornerRadius(8), Padding = new Thickness(16, 8, 16, 8),
+            Background = new SolidColorBrush(Color.FromArgb(20, color.R, color.G, color.B)),
+            Child = new TextBlock { Text = picker.StampText, Foreground = brush, FontSize = 32, FontWeight = FontWeights.Black, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
         };
         var stampText = (TextBlock)payload.Child;
         stampText.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -431,23 +429,27 @@ public partial class EditorWindow
     {
         var beforeImage = _source;
         var beforeBounds = Items.ToDictionary(x => x, BoundsOf);
+        var beforeArea = _configuredMarksArea;
+        var afterArea = Rect.Intersect(mapBounds?.Invoke(beforeArea) ?? beforeArea, new Rect(0, 0, image.PixelWidth, image.PixelHeight));
+        if (afterArea.IsEmpty) afterArea = new Rect(0, 0, image.PixelWidth, image.PixelHeight);
         image.Freeze();
         var afterBounds = beforeBounds.ToDictionary(x => x.Key, x =>
         {
             var r = mapBounds?.Invoke(x.Value) ?? x.Value;
             return new Rect(Math.Clamp(r.X, 0, Math.Max(0, image.PixelWidth - r.Width)), Math.Clamp(r.Y, 0, Math.Max(0, image.PixelHeight - r.Height)), r.Width, r.Height);
         });
-        void Apply(BitmapSource source, Dictionary<DesignerItem, Rect> bounds)
+        void Apply(BitmapSource source, Dictionary<DesignerItem, Rect> bounds, Rect marksArea)
         {
             _source = source;
+            _configuredMarksArea = marksArea;
             BaseImage.Source = source;
             ObjectCanvas.Width = GuideCanvas.Width = EditorSurface.Width = source.PixelWidth;
             ObjectCanvas.Height = GuideCanvas.Height = EditorSurface.Height = source.PixelHeight;
-            foreach (var (item, r) in bounds) { ApplyBoundsRaw(item, r); RefreshEffectPatch(item); }
+            foreach (var (item, r) in bounds) ApplyBoundsRaw(item, r);
             SyncSelectedProperties();
         }
-        Apply(image, afterBounds);
-        PushAction(() => Apply(beforeImage, beforeBounds), () => Apply(image, afterBounds));
+        Apply(image, afterBounds, afterArea);
+        PushAction(() => Apply(beforeImage, beforeBounds, beforeArea), () => Apply(image, afterBounds, afterArea));
         EditorStatus.Text = LocalizationService.T(status);
     }
 
@@ -455,13 +457,34 @@ public partial class EditorWindow
     {
         var crop = new CropWindow(_source) { Owner = this };
         if (crop.ShowDialog() != true || crop.Result is null) return;
-        ReplaceBaseImage(crop.Result, null, "Imagen recortada.");
+        var origin = (crop.Result as CroppedBitmap)?.SourceRect ?? Int32Rect.Empty;
+        ReplaceBaseImage(crop.Result, r => new Rect(r.X - origin.X, r.Y - origin.Y, r.Width, r.Height), "Imagen recortada.");
     }
 
-    private void RotateLeft_Click(object s, RoutedEventArgs e) => ReplaceBaseImage(ImageTransformService.Rotate90(_source, false), null, "Imagen girada.");
-    private void RotateRight_Click(object s, RoutedEventArgs e) => ReplaceBaseImage(ImageTransformService.Rotate90(_source, true), null, "Imagen girada.");
-    private void FlipHorizontal_Click(object s, RoutedEventArgs e) => ReplaceBaseImage(ImageTransformService.FlipHorizontal(_source), null, "Imagen volteada.");
-    private void FlipVertical_Click(object s, RoutedEventArgs e) => ReplaceBaseImage(ImageTransformService.FlipVertical(_source), null, "Imagen volteada.");
+    // Los objetos siguen a la imagen: girar intercambia los ejes sobre el tamaño anterior, voltear refleja en el ancho o el alto.
+    private void RotateLeft_Click(object s, RoutedEventArgs e)
+    {
+        double w = _source.PixelWidth;
+        ReplaceBaseImage(ImageTransformService.Rotate90(_source, false), r => new Rect(r.Y, w - r.Right, r.Height, r.Width), "Imagen girada.");
+    }
+
+    private void RotateRight_Click(object s, RoutedEventArgs e)
+    {
+        double h = _source.PixelHeight;
+        ReplaceBaseImage(ImageTransformService.Rotate90(_source, true), r => new Rect(h - r.Bottom, r.X, r.Height, r.Width), "Imagen girada.");
+    }
+
+    private void FlipHorizontal_Click(object s, RoutedEventArgs e)
+    {
+        double w = _source.PixelWidth;
+        ReplaceBaseImage(ImageTransformService.FlipHorizontal(_source), r => new Rect(w - r.Right, r.Y, r.Width, r.Height), "Imagen volteada.");
+    }
+
+    private void FlipVertical_Click(object s, RoutedEventArgs e)
+    {
+        double h = _source.PixelHeight;
+        ReplaceBaseImage(ImageTransformService.FlipVertical(_source), r => new Rect(r.X, h - r.Bottom, r.Width, r.Height), "Imagen volteada.");
+    }
 
     private void ResizeImage_Click(object s, RoutedEventArgs e)
     {

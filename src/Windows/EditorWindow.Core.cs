@@ -121,6 +121,21 @@ public partial class EditorWindow
             HBox.Text = item is null ? "" : Math.Round(r.Height).ToString(CultureInfo.CurrentCulture);
             RotationBox.Text = item is null ? "" : Math.Round(item.RotationDegrees, 1).ToString(CultureInfo.CurrentCulture);
             if (item is not null) OpacitySlider.Value = Math.Clamp(item.Opacity, OpacitySlider.Minimum, OpacitySlider.Maximum);
+            // El inspector muestra el color y el estilo de texto del objeto elegido.
+            var state = item is null ? null : CaptureVisualState(payload!);
+            if (state?.Primary is SolidColorBrush { Color: var color })
+            {
+                var hex = $"#{color.R:X2}{color.G:X2}{color.B:X2}";
+                SelectByTag(ColorBox, hex);
+                HexColorBox.Text = hex;
+            }
+            if (state?.FontFamily is { } family)
+            {
+                FontFamilyBox.SelectedItem = FontFamilyBox.Items.OfType<ComboBoxItem>().FirstOrDefault(x => Equals(x.Content, family.Source));
+                BoldBox.IsChecked = state.FontWeight.ToOpenTypeWeight() >= FontWeights.SemiBold.ToOpenTypeWeight();
+                ItalicBox.IsChecked = state.FontStyle == FontStyles.Italic;
+            }
+            if (state?.Alignment is { } alignment) SelectByTag(TextAlignmentBox, alignment.ToString());
 
             bool isArrow = payload is ArrowVisual;
             bool isShape = payload is Shape or LineVisual or CalloutVisual;
@@ -139,6 +154,7 @@ public partial class EditorWindow
                 SelectByTag(ArrowStyleBox, arrow.DoubleHead ? "Double" : "Single");
                 SelectByTag(ArrowHeadTypeBox, arrow.HeadStyle);
                 SelectByTag(ArrowAnimationBox, arrow.AnimationStyle);
+                ArrowDirectionBox.SelectedIndex = -1; // un ángulo libre no coincide con ninguna dirección
                 SelectByTag(ArrowDirectionBox, Math.Round(item!.RotationDegrees).ToString(CultureInfo.InvariantCulture));
             }
             else if (payload is LineVisual line) { ThicknessSlider.Value = line.Thickness; LineDashedBox.IsChecked = line.Dashed; }
@@ -167,7 +183,6 @@ public partial class EditorWindow
         Rectangle => "Rectángulo",
         Ellipse => "Elipse",
         CalloutVisual => "Bocadillo",
-        Polyline => "Dibujo",
         Image { Tag: "Pixelate" } => "Pixelar",
         Image { Tag: "Blur" } => "Difuminar",
         Image => "Imagen",
@@ -222,13 +237,14 @@ public partial class EditorWindow
         return new Rect(Canvas.GetLeft(item), Canvas.GetTop(item), w, h);
     }
 
-    private static void ApplyBoundsRaw(DesignerItem item, Rect bounds)
+    private void ApplyBoundsRaw(DesignerItem item, Rect bounds)
     {
         Canvas.SetLeft(item, bounds.X);
         Canvas.SetTop(item, bounds.Y);
         item.Width = Math.Max(1, bounds.Width);
         item.Height = Math.Max(1, bounds.Height);
         item.Refresh();
+        RefreshEffectPatch(item);
     }
 
     private static bool ApproximatelyEqual(Rect a, Rect b)
@@ -292,6 +308,7 @@ public partial class EditorWindow
 
     private void OnItemInteractionStarted(DesignerItem item)
     {
+        _snapOffset = default;
         _interactionStart.Clear();
         foreach (var target in MovingSet(item)) _interactionStart[target] = new DesignerState(BoundsOf(target), target.RotationDegrees);
     }
@@ -304,22 +321,27 @@ public partial class EditorWindow
         return set;
     }
 
+    /// <summary>Ajuste a la guía del arrastre en curso, aparte del movimiento del puntero.</summary>
+    private Vector _snapOffset;
+
     private void OnItemMoved(DesignerItem item, double dx, double dy)
     {
         if (_syncingGroupMove) return;
+        // La guía se busca desde donde lleva el puntero, sin el ajuste anterior: así el objeto se suelta al seguir moviendo.
+        Canvas.SetLeft(item, Canvas.GetLeft(item) - _snapOffset.X);
+        Canvas.SetTop(item, Canvas.GetTop(item) - _snapOffset.Y);
         var snap = App.Settings.Current.EditorSnapEnabled ? SnapItem(item) : (0d, 0d);
+        var change = new Vector(snap.Item1, snap.Item2) - _snapOffset;
+        _snapOffset = new Vector(snap.Item1, snap.Item2);
         _syncingGroupMove = true;
         try
         {
-            if (snap != (0d, 0d))
-            {
-                Canvas.SetLeft(item, Canvas.GetLeft(item) + snap.Item1);
-                Canvas.SetTop(item, Canvas.GetTop(item) + snap.Item2);
-            }
+            Canvas.SetLeft(item, Canvas.GetLeft(item) + snap.Item1);
+            Canvas.SetTop(item, Canvas.GetTop(item) + snap.Item2);
             foreach (var peer in _interactionStart.Keys.Where(x => x != item))
             {
-                Canvas.SetLeft(peer, Canvas.GetLeft(peer) + dx + snap.Item1);
-                Canvas.SetTop(peer, Canvas.GetTop(peer) + dy + snap.Item2);
+                Canvas.SetLeft(peer, Canvas.GetLeft(peer) + dx + change.X);
+                Canvas.SetTop(peer, Canvas.GetTop(peer) + dy + change.Y);
             }
         }
         finally { _syncingGroupMove = false; }
@@ -364,7 +386,7 @@ public partial class EditorWindow
         foreach (var moved in after.Keys) RefreshEffectPatch(moved);
         void Apply(Dictionary<DesignerItem, DesignerState> states)
         {
-            foreach (var (target, state) in states) { ApplyBoundsRaw(target, state.Bounds); target.SetRotation(state.Rotation); RefreshEffectPatch(target); }
+            foreach (var (target, state) in states) { ApplyBoundsRaw(target, state.Bounds); target.SetRotation(state.Rotation); }
             RefreshSelectionVisuals(); SyncSelectedProperties();
         }
         PushAction(() => Apply(before), () => Apply(after));

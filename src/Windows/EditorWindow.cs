@@ -307,7 +307,7 @@ namespace ScreenShotPro.Windows
             {
                 Tool.Draw => DrawButton,
                 Tool.Highlight => HighlightButton,
-                Tool.Arrow => ArrowToolButton,
+                Tool.Arrow or Tool.ArrowHalfOval or Tool.ArrowHalfOvalDown => ArrowToolButton,
                 Tool.Line => LineToolButton,
                 Tool.Rectangle => RectToolButton,
                 Tool.Ellipse => EllipseToolButton,

@@ -24,7 +24,7 @@ public partial class EditorWindow : Window
     private readonly Dictionary<DesignerItem, DesignerState> _interactionStart = [];
     private readonly HashSet<DesignerItem> _selectedItems = [];
     private BitmapSource _source;
-    private readonly Rect _configuredMarksArea;
+    private Rect _configuredMarksArea;
     private DesignerItem? _selected;
     private int _number = 1;
     private bool _syncingProperties;
