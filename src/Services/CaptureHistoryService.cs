@@ -7,7 +7,7 @@ public sealed class CaptureHistoryService
 {
     public CaptureHistoryService(string? folder = null)
     {
-        Folder = folder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "syvania.es", "ScreenShot PRO", "Historial");
+        Folder = folder ?? Path.Combine(PdfExportService.AppDataFolder, "Historial");
     }
 
     public string Folder { get; }

@@ -9,11 +9,7 @@ public static class DiagnosticLog
 {
     private static readonly object Gate = new();
 
-    public static string LogPath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "syvania.es",
-        "ScreenShot PRO",
-        "diagnostic.log");
+    public static string LogPath { get; } = Path.Combine(PdfExportService.AppDataFolder, "diagnostic.log");
 
     public static void Write(string message, Exception ex)
     {

@@ -6,17 +6,8 @@ namespace ScreenShotPro.Services;
 /// <summary>Guarda una imagen con el codificador que corresponde a la extensión del archivo.</summary>
 public static class ImageFileService
 {
-    /// <summary>Carga una imagen del disco sin dejar el archivo bloqueado.</summary>
-    public static BitmapSource Load(string path)
-    {
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.UriSource = new Uri(Path.GetFullPath(path));
-        image.EndInit();
-        image.Freeze();
-        return image;
-    }
+    /// <summary>Los formatos que se pueden abrir (ventana principal y editor).</summary>
+    public const string OpenFilter = "Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff";
 
     public static void Save(BitmapSource image, string path)
     {

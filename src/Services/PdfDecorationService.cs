@@ -103,7 +103,7 @@ public static class PdfDecorationService
         }
     }
 
-    private static FormattedText MakeText(string text, double fontSize, Brush brush, FontWeight weight)
+    internal static FormattedText MakeText(string text, double fontSize, Brush brush, FontWeight weight)
     {
         var typeface = new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, weight, FontStretches.Normal);
         return new FormattedText(text, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, typeface, fontSize, brush, 1.0);

@@ -11,11 +11,12 @@ namespace ScreenShotPro.Services;
 public static class PdfExportService
 {
     private static readonly string SessionId = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
-    private static readonly string QueueRoot = Path.Combine(
+    /// <summary>Carpeta de los datos de la aplicación: preferencias, registro, historial y colas PDF.</summary>
+    internal static readonly string AppDataFolder = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "syvania.es",
-        "ScreenShot PRO",
-        "PdfQueues");
+        "ScreenShot PRO");
+    private static readonly string QueueRoot = Path.Combine(AppDataFolder, "PdfQueues");
 
     public static PdfExportResult ExportCapture(BitmapSource bitmap)
     {
@@ -318,7 +319,7 @@ public static class PdfExportService
         encoder.Save(fs);
     }
 
-    private static BitmapSource LoadBitmap(string path)
+    internal static BitmapSource LoadBitmap(string path)
     {
         var image = new WinMedia.Imaging.BitmapImage();
         image.BeginInit();

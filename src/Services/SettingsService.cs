@@ -14,11 +14,7 @@ public sealed class SettingsService
 
     public SettingsService(string? path = null)
     {
-        _path = path ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "syvania.es",
-            "ScreenShot PRO",
-            "settings.json");
+        _path = path ?? Path.Combine(PdfExportService.AppDataFolder, "settings.json");
         Current = Load();
     }
 

@@ -74,7 +74,7 @@ public static class WatermarkService
 
     private static Rect DrawLabel(DrawingContext dc, string value, string position, double width, double height, double offsetX, double offsetY, AppSettings s, Rect? stackOn)
     {
-        var text = MakeText(value, Math.Clamp(s.DateTimeFontSize, 8, 200), new SolidColorBrush(ParseColor(s.DateTimeTextColor, Colors.White)), FontWeights.SemiBold);
+        var text = PdfDecorationService.MakeText(value, Math.Clamp(s.DateTimeFontSize, 8, 200), new SolidColorBrush(ParseColor(s.DateTimeTextColor) ?? Colors.White), FontWeights.SemiBold);
         double pad = s.DateTimeBackgroundEnabled ? Math.Max(0, s.DateTimePadding) : 0;
         double boxW = text.Width + pad * 2, boxH = text.Height + pad * 2;
         var at = Position(position, width, height, boxW, boxH, offsetX, offsetY);
@@ -84,9 +84,9 @@ public static class WatermarkService
         if (s.DateTimeShadow)
             dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(70, 0, 0, 0)), null, Offset(box, 2, 3), s.DateTimeCornerRadius, s.DateTimeCornerRadius);
         if (s.DateTimeBackgroundEnabled)
-            dc.DrawRoundedRectangle(new SolidColorBrush(ParseColor(s.DateTimeBackgroundColor, Color.FromArgb(150, 0, 0, 0))), null, box, s.DateTimeCornerRadius, s.DateTimeCornerRadius);
+            dc.DrawRoundedRectangle(new SolidColorBrush(ParseColor(s.DateTimeBackgroundColor) ?? Color.FromArgb(150, 0, 0, 0)), null, box, s.DateTimeCornerRadius, s.DateTimeCornerRadius);
         else if (s.DateTimeShadow)
-            dc.DrawText(MakeText(value, Math.Clamp(s.DateTimeFontSize, 8, 200), new SolidColorBrush(Color.FromArgb(150, 0, 0, 0)), FontWeights.SemiBold), new Point(box.X + pad + 1.5, box.Y + pad + 1.5));
+            dc.DrawText(PdfDecorationService.MakeText(value, Math.Clamp(s.DateTimeFontSize, 8, 200), new SolidColorBrush(Color.FromArgb(150, 0, 0, 0)), FontWeights.SemiBold), new Point(box.X + pad + 1.5, box.Y + pad + 1.5));
         dc.DrawText(text, new Point(box.X + pad, box.Y + pad));
         return box;
     }
@@ -96,7 +96,7 @@ public static class WatermarkService
         BitmapSource image;
         try
         {
-            image = ImageFileService.Load(s.LogoPath);
+            image = PdfExportService.LoadBitmap(s.LogoPath);
         }
         catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
         {
@@ -116,7 +116,7 @@ public static class WatermarkService
         if (s.LogoShadow)
             dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(70, 0, 0, 0)), null, Offset(box, 3, 4), s.LogoCornerRadius, s.LogoCornerRadius);
         if (s.LogoBackgroundEnabled)
-            dc.DrawRoundedRectangle(new SolidColorBrush(ParseColor(s.LogoBackgroundColor, Color.FromArgb(204, 255, 255, 255))), null, box, s.LogoCornerRadius, s.LogoCornerRadius);
+            dc.DrawRoundedRectangle(new SolidColorBrush(ParseColor(s.LogoBackgroundColor) ?? Color.FromArgb(204, 255, 255, 255)), null, box, s.LogoCornerRadius, s.LogoCornerRadius);
         dc.DrawImage(image, new Rect(box.X + pad, box.Y + pad, logoW, logoH));
         dc.Pop();
         dc.Pop();
@@ -140,9 +140,9 @@ public static class WatermarkService
         double newW = w + inset * 2, newH = h + inset * 2 + bottomExtra;
         double radius = style == "Minimal" ? Math.Min(s.FrameCornerRadius, 4) : Math.Max(0, s.FrameCornerRadius);
 
-        var frameColor = ParseColor(s.FrameColor, Color.FromRgb(37, 99, 235));
-        var background = ParseColor(s.FrameBackgroundColor, Colors.White);
-        var second = ParseColor(s.FrameGradientColor2, Color.FromRgb(237, 233, 254));
+        var frameColor = ParseColor(s.FrameColor) ?? Color.FromRgb(37, 99, 235);
+        var background = ParseColor(s.FrameBackgroundColor) ?? Colors.White;
+        var second = ParseColor(s.FrameGradientColor2) ?? Color.FromRgb(237, 233, 254);
 
         return Render((int)Math.Ceiling(newW), (int)Math.Ceiling(newH), dc =>
         {
@@ -160,7 +160,7 @@ public static class WatermarkService
 
             if (glow)
             {
-                var glowColor = ParseColor(s.FrameGlowColor, Color.FromRgb(124, 58, 237));
+                var glowColor = ParseColor(s.FrameGlowColor) ?? Color.FromRgb(124, 58, 237);
                 for (int i = 6; i >= 1; i--)
                 {
                     double grow = outer * i / 6.0;
@@ -188,7 +188,7 @@ public static class WatermarkService
             dc.Pop();
 
             if (s.FrameInnerBorder)
-                dc.DrawRectangle(null, new Pen(new SolidColorBrush(ParseColor(s.FrameInnerBorderColor, Color.FromArgb(128, 255, 255, 255))), Math.Max(0.5, s.FrameInnerBorderThickness)), photo);
+                dc.DrawRectangle(null, new Pen(new SolidColorBrush(ParseColor(s.FrameInnerBorderColor) ?? Color.FromArgb(128, 255, 255, 255)), Math.Max(0.5, s.FrameInnerBorderThickness)), photo);
 
             if (s.FrameReflection && !caption)
             {
@@ -209,7 +209,7 @@ public static class WatermarkService
 
             if (caption && !string.IsNullOrWhiteSpace(s.FramePolaroidCaption))
             {
-                var text = MakeText(s.FramePolaroidCaption.Trim(), Math.Clamp(bottomExtra * 0.32, 14, 48), new SolidColorBrush(Color.FromRgb(51, 65, 85)), FontWeights.Normal);
+                var text = PdfDecorationService.MakeText(s.FramePolaroidCaption.Trim(), Math.Clamp(bottomExtra * 0.32, 14, 48), new SolidColorBrush(Color.FromRgb(51, 65, 85)), FontWeights.Normal);
                 dc.DrawText(text, new Point((newW - text.Width) / 2, photo.Bottom + (bottomExtra + inset - outer - text.Height) / 2));
             }
         });
@@ -250,13 +250,11 @@ public static class WatermarkService
         return target;
     }
 
-    private static FormattedText MakeText(string text, double size, Brush brush, FontWeight weight)
-        => new(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, weight, FontStretches.Normal), size, brush, 1.0);
-
-    private static Color ParseColor(string? value, Color fallback)
+    /// <summary>Un color escrito (#RRGGBB, #AARRGGBB o un nombre), o null si no lo es: el llamador pone el de reserva.</summary>
+    internal static Color? ParseColor(string? value)
     {
-        try { return string.IsNullOrWhiteSpace(value) ? fallback : (Color)ColorConverter.ConvertFromString(value); }
-        catch (FormatException) { return fallback; }
+        try { return string.IsNullOrWhiteSpace(value) ? null : (Color)ColorConverter.ConvertFromString(value.Trim()); }
+        catch (FormatException) { return null; }
     }
 
     private static Rect Offset(Rect r, double x, double y) => new(r.X + x, r.Y + y, r.Width, r.Height);

@@ -27,19 +27,17 @@ public partial class CaptureLibraryWindow : Window
         };
     }
 
-    private static string SelectedTag(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
-
     private void Reload()
     {
         if (_loading) return;
-        int days = int.TryParse(SelectedTag(PeriodBox), out var d) ? d : 0;
-        var size = SelectedTag(SizeBox).Split('-');
+        int days = int.TryParse(SettingsWindow.SelectedTag(PeriodBox, ""), out var d) ? d : 0;
+        var size = SettingsWindow.SelectedTag(SizeBox, "").Split('-');
         long min = size.Length == 2 && long.TryParse(size[0], out var lo) ? lo : 0;
         long max = size.Length == 2 && long.TryParse(size[1], out var hi) ? hi : 0;
         var query = new CaptureLibraryQuery(
             SearchBox.Text, days <= 0 ? null : DateTime.Today.AddDays(1 - days), null,
-            SelectedTag(TypeBox), SelectedTag(SourceBox), min, max, FavoritesBox.IsChecked == true,
-            string.IsNullOrEmpty(SelectedTag(SortBox)) ? "DateDesc" : SelectedTag(SortBox), 2000);
+            SettingsWindow.SelectedTag(TypeBox, ""), SettingsWindow.SelectedTag(SourceBox, ""), min, max, FavoritesBox.IsChecked == true,
+            string.IsNullOrEmpty(SettingsWindow.SelectedTag(SortBox, "")) ? "DateDesc" : SettingsWindow.SelectedTag(SortBox, ""), 2000);
         try
         {
             ItemsList.ItemsSource = CaptureLibraryService.Query(query);
@@ -97,7 +95,7 @@ public partial class CaptureLibraryWindow : Window
     {
         var path = CaptureLibraryService.ResolvePath(item);
         if (!File.Exists(path)) { MessageBox.Show(LocalizationService.T("El archivo de la captura ya no existe."), "ScreenShot PRO"); return null; }
-        return ImageFileService.Load(path);
+        return PdfExportService.LoadBitmap(path);
     }
 
     private void OpenEditor_Click(object sender, RoutedEventArgs e)

@@ -32,7 +32,7 @@ public partial class ColorPickerWindow : Window
             swatch.Click += (_, _) => HexBox.Text = value;
             SwatchPanel.Children.Add(swatch);
         }
-        HexBox.Text = TryParse(hex, out _) ? hex.Trim() : "#EF4444";
+        HexBox.Text = WatermarkService.ParseColor(hex) is not null ? hex.Trim() : "#EF4444";
         Loaded += (_, _) =>
         {
             HexBox.Focus();
@@ -40,17 +40,9 @@ public partial class ColorPickerWindow : Window
         };
     }
 
-    private static bool TryParse(string? text, out Color color)
-    {
-        color = Colors.Transparent;
-        if (string.IsNullOrWhiteSpace(text)) return false;
-        try { color = (Color)ColorConverter.ConvertFromString(text.Trim()); return true; }
-        catch (FormatException) { return false; }
-    }
-
     private void HexBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (_syncing || !TryParse(HexBox.Text, out var color)) return;
+        if (_syncing || WatermarkService.ParseColor(HexBox.Text) is not { } color) return;
         _syncing = true;
         AlphaSlider.Value = color.A; RedSlider.Value = color.R; GreenSlider.Value = color.G; BlueSlider.Value = color.B;
         _syncing = false;
@@ -69,7 +61,7 @@ public partial class ColorPickerWindow : Window
 
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
-        if (!TryParse(HexBox.Text, out _))
+        if (WatermarkService.ParseColor(HexBox.Text) is null)
         {
             MessageBox.Show(LocalizationService.T("Introduce un color HEX válido, por ejemplo #EF4444."), Title, MessageBoxButton.OK, MessageBoxImage.Information);
             return;

@@ -310,11 +310,11 @@ public partial class EditorWindow
 
     private void AddImage_Click(object s, RoutedEventArgs e)
     {
-        var dialog = new OpenFileDialog { Filter = "Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif" };
+        var dialog = new OpenFileDialog { Filter = ImageFileService.OpenFilter };
         if (dialog.ShowDialog(this) != true) return;
         try
         {
-            var bitmap = ImageFileService.Load(dialog.FileName);
+            var bitmap = PdfExportService.LoadBitmap(dialog.FileName);
             double scale = Math.Min(1, Math.Min(_source.PixelWidth * 0.5 / bitmap.PixelWidth, _source.PixelHeight * 0.5 / bitmap.PixelHeight));
             AddDesigner(new Image { Source = bitmap, Stretch = Stretch.Fill }, 30, 30, bitmap.PixelWidth * scale, bitmap.PixelHeight * scale);
         }
@@ -338,12 +338,6 @@ public partial class EditorWindow
         var payload = TextPayload(WatermarkService.FormattedNow(App.Settings.Current.DateTimeFormat), SelectedBrush(), 24, Brushes.Transparent);
         var size = Measure(payload);
         AddDesigner(payload, 30, 30, size.Width, size.Height);
-    }
-
-    private static SolidColorBrush BrushOf(string hex, Color fallback)
-    {
-        try { return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); }
-        catch (FormatException) { return new SolidColorBrush(fallback); }
     }
 
     /// <summary>Fecha, marca de agua y logo configurados como objetos editables, dentro del área de la captura.</summary>
@@ -374,8 +368,8 @@ public partial class EditorWindow
     private DesignerItem InsertConfiguredDate()
     {
         var s = App.Settings.Current;
-        var payload = TextPayload(WatermarkService.FormattedNow(App.Settings.Current.DateTimeFormat), BrushOf(s.DateTimeTextColor, Colors.White), Math.Clamp(s.DateTimeFontSize, 8, 200),
-            s.DateTimeBackgroundEnabled ? BrushOf(s.DateTimeBackgroundColor, Color.FromArgb(150, 0, 0, 0)) : Brushes.Transparent);
+        var payload = TextPayload(WatermarkService.FormattedNow(App.Settings.Current.DateTimeFormat), new SolidColorBrush(WatermarkService.ParseColor(s.DateTimeTextColor) ?? Colors.White), Math.Clamp(s.DateTimeFontSize, 8, 200),
+            s.DateTimeBackgroundEnabled ? new SolidColorBrush(WatermarkService.ParseColor(s.DateTimeBackgroundColor) ?? Color.FromArgb(150, 0, 0, 0)) : Brushes.Transparent);
         payload.Padding = new Thickness(Math.Max(0, s.DateTimePadding));
         payload.CornerRadius = new CornerRadius(s.DateTimeCornerRadius);
         return PlaceMark(payload, Measure(payload), s.DateTimePosition, s.DateTimeOffsetX, s.DateTimeOffsetY);
@@ -385,8 +379,8 @@ public partial class EditorWindow
     {
         var s = App.Settings.Current;
         if (string.IsNullOrWhiteSpace(s.WatermarkText)) { EditorStatus.Text = LocalizationService.T("No hay texto de marca de agua configurado."); return null; }
-        var payload = TextPayload(s.WatermarkText.Trim(), BrushOf(s.DateTimeTextColor, Colors.White), Math.Clamp(s.DateTimeFontSize, 8, 200),
-            s.DateTimeBackgroundEnabled ? BrushOf(s.DateTimeBackgroundColor, Color.FromArgb(150, 0, 0, 0)) : Brushes.Transparent);
+        var payload = TextPayload(s.WatermarkText.Trim(), new SolidColorBrush(WatermarkService.ParseColor(s.DateTimeTextColor) ?? Colors.White), Math.Clamp(s.DateTimeFontSize, 8, 200),
+            s.DateTimeBackgroundEnabled ? new SolidColorBrush(WatermarkService.ParseColor(s.DateTimeBackgroundColor) ?? Color.FromArgb(150, 0, 0, 0)) : Brushes.Transparent);
         var size = Measure(payload);
         double offsetY = s.WatermarkOffsetY + (s.AddDateTime && string.Equals(s.WatermarkPosition, s.DateTimePosition, StringComparison.OrdinalIgnoreCase) ? size.Height + 6 : 0);
         return PlaceMark(payload, size, s.WatermarkPosition, s.WatermarkOffsetX, offsetY);
@@ -396,7 +390,7 @@ public partial class EditorWindow
     {
         var s = App.Settings.Current;
         if (!File.Exists(s.LogoPath)) { EditorStatus.Text = LocalizationService.T("No hay un logotipo configurado."); return null; }
-        var bitmap = ImageFileService.Load(s.LogoPath);
+        var bitmap = PdfExportService.LoadBitmap(s.LogoPath);
         double width = Math.Max(8, s.LogoWidth), height = width * bitmap.PixelHeight / Math.Max(1, bitmap.PixelWidth);
         var image = new Image { Source = bitmap, Stretch = Stretch.Fill, Opacity = Math.Clamp(s.LogoOpacity, 0.05, 1) };
         var item = PlaceMark(image, new Size(width, height), s.LogoPosition, s.LogoOffsetX, s.LogoOffsetY);

@@ -126,7 +126,7 @@ public partial class EditorWindow
             if (state?.Primary is SolidColorBrush { Color: var color })
             {
                 var hex = $"#{color.R:X2}{color.G:X2}{color.B:X2}";
-                SelectByTag(ColorBox, hex);
+                SettingsWindow.SelectTag(ColorBox, hex, null);
                 HexColorBox.Text = hex;
             }
             if (state?.FontFamily is { } family)
@@ -135,7 +135,7 @@ public partial class EditorWindow
                 BoldBox.IsChecked = state.FontWeight.ToOpenTypeWeight() >= FontWeights.SemiBold.ToOpenTypeWeight();
                 ItalicBox.IsChecked = state.FontStyle == FontStyles.Italic;
             }
-            if (state?.Alignment is { } alignment) SelectByTag(TextAlignmentBox, alignment.ToString());
+            if (state?.Alignment is { } alignment) SettingsWindow.SelectTag(TextAlignmentBox, alignment.ToString(), null);
 
             bool isArrow = payload is ArrowVisual;
             bool isShape = payload is Shape or LineVisual or CalloutVisual;
@@ -151,11 +151,12 @@ public partial class EditorWindow
                 ThicknessSlider.Value = arrow.Thickness;
                 ArrowHeadSlider.Value = Math.Clamp(arrow.HeadSize, ArrowHeadSlider.Minimum, ArrowHeadSlider.Maximum);
                 DashedBox.IsChecked = arrow.Dashed;
-                SelectByTag(ArrowStyleBox, arrow.DoubleHead ? "Double" : "Single");
-                SelectByTag(ArrowHeadTypeBox, arrow.HeadStyle);
-                SelectByTag(ArrowAnimationBox, arrow.AnimationStyle);
-                ArrowDirectionBox.SelectedIndex = -1; // un ángulo libre no coincide con ninguna dirección
-                SelectByTag(ArrowDirectionBox, Math.Round(item!.RotationDegrees).ToString(CultureInfo.InvariantCulture));
+                SettingsWindow.SelectTag(ArrowStyleBox, arrow.DoubleHead ? "Double" : "Single", null);
+                SettingsWindow.SelectTag(ArrowHeadTypeBox, arrow.HeadStyle, null);
+                SettingsWindow.SelectTag(ArrowAnimationBox, arrow.AnimationStyle, null);
+                var angle = Math.Round(item!.RotationDegrees).ToString(CultureInfo.InvariantCulture);
+                SettingsWindow.SelectTag(ArrowDirectionBox, angle, null);
+                if (!Equals((ArrowDirectionBox.SelectedItem as ComboBoxItem)?.Tag, angle)) ArrowDirectionBox.SelectedIndex = -1; // un ángulo libre no coincide con ninguna dirección
             }
             else if (payload is LineVisual line) { ThicknessSlider.Value = line.Thickness; LineDashedBox.IsChecked = line.Dashed; }
             else if (payload is Shape shape) { ThicknessSlider.Value = Math.Max(ThicknessSlider.Minimum, shape.StrokeThickness); ShapeFillBox.IsChecked = shape.Fill is SolidColorBrush { Color.A: > 0 }; }
@@ -167,12 +168,6 @@ public partial class EditorWindow
             }
         }
         finally { _syncingProperties = false; }
-    }
-
-    private static void SelectByTag(ComboBox box, string? tag)
-    {
-        var match = box.Items.OfType<ComboBoxItem>().FirstOrDefault(x => string.Equals(x.Tag?.ToString(), tag, StringComparison.OrdinalIgnoreCase));
-        if (match is not null) box.SelectedItem = match;
     }
 
     private static string DescribePayload(UIElement payload) => payload switch

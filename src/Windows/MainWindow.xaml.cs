@@ -162,7 +162,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            return ImageFileService.Load(path);
+            return PdfExportService.LoadBitmap(path);
         }
         catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
         {
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
 
     private void OpenImage_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new OpenFileDialog { Filter = "Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff" };
+        var dialog = new OpenFileDialog { Filter = ImageFileService.OpenFilter };
         if (dialog.ShowDialog(this) == true && LoadImage(dialog.FileName) is { } image)
         {
             ShowLastCapture(image, image, false);

@@ -26,7 +26,7 @@ public partial class SettingsWindow : Window
         OcrLanguageBox.SelectedIndex = 0;
     }
 
-    private static void SelectTag(ComboBox box, string? tag, string? fallback)
+    internal static void SelectTag(ComboBox box, string? tag, string? fallback)
     {
         var wanted = tag ?? fallback;
         foreach (var raw in box.Items)
@@ -40,7 +40,7 @@ public partial class SettingsWindow : Window
         box.SelectedIndex = 0;
     }
 
-    private static string SelectedTag(ComboBox box, string fallback)
+    internal static string SelectedTag(ComboBox box, string fallback)
         => (box.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? fallback;
 
     private static int IntValue(TextBox box, int fallback, int min = 0, int max = 4000)

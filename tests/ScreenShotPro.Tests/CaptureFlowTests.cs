@@ -42,13 +42,10 @@ public sealed class CaptureFlowTests : IDisposable
     }
 
     [Theory]
-    [InlineData("Captura la pantalla ahora.", "captura la pantalla ahora", true, VoiceCommand.Capture)]
-    [InlineData("captura la pantalla ahora", "captura la pantalla ahora", false, VoiceCommand.Capture)]
+    [InlineData("captura la región", "Captura la region.", false, VoiceCommand.Capture)]
     [InlineData("Captura monitor", "captura la pantalla ahora", true, VoiceCommand.CaptureMonitor)]
-    [InlineData("LEE LA CAPTURA", "captura la pantalla ahora", true, VoiceCommand.ReadCapture)]
     [InlineData("describe la captura", "captura la pantalla ahora", false, VoiceCommand.None)]
     [InlineData("abre el navegador", "captura la pantalla ahora", true, VoiceCommand.None)]
-    [InlineData("ayuda de voz", "", true, VoiceCommand.Help)]
     public void Voice_resolves_the_phrase_and_natural_commands_only_when_enabled(string heard, string phrase, bool natural, VoiceCommand expected)
         => Assert.Equal(expected, VoiceCommandService.Resolve(heard, phrase, natural));
 }

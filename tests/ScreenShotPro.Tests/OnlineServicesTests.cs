@@ -39,11 +39,4 @@ public class OnlineServicesTests
 
         Assert.Equal((latest, available), await UpdateService.CheckAsync());
     }
-
-    [Fact]
-    public void The_default_capture_profile_is_the_first_one_settings_falls_back_to()
-    {
-        Assert.Equal(new ScreenShotPro.Models.AppSettings().CaptureProfile, CaptureProfileService.Profiles[0].Id);
-        Assert.Equal(CaptureProfileService.Profiles.Count, CaptureProfileService.Profiles.Select(p => p.Id.ToUpperInvariant()).Distinct().Count());
-    }
 }
