@@ -424,8 +424,9 @@ public partial class EditorWindow
         var beforeImage = _source;
         var beforeBounds = Items.ToDictionary(x => x, BoundsOf);
         var beforeArea = _configuredMarksArea;
-        var afterArea = Rect.Intersect(mapBounds?.Invoke(beforeArea) ?? beforeArea, new Rect(0, 0, image.PixelWidth, image.PixelHeight));
-        if (afterArea.IsEmpty) afterArea = new Rect(0, 0, image.PixelWidth, image.PixelHeight);
+        var imageArea = new Rect(0, 0, image.PixelWidth, image.PixelHeight);
+        var afterArea = Rect.Intersect(mapBounds?.Invoke(beforeArea) ?? beforeArea, imageArea);
+        if (afterArea.IsEmpty) afterArea = imageArea;
         image.Freeze();
         var afterBounds = beforeBounds.ToDictionary(x => x.Key, x =>
         {

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         _hotkeys = new GlobalHotkeyService(action => Dispatcher.BeginInvoke(action));
         Loaded += (_, _) =>
         {
-            ApplySettingsLivePreview(forceAppearance: true);
+            ApplySettingsLivePreview(); // App ya aplicó el tema, y cada ventana se traduce al cargarse
             ApplyVoiceSetting();
         };
         Closing += OnClosing;
