@@ -102,7 +102,7 @@ SELECT last_insert_rowid();
             cmd.Parameters.AddWithValue("$w", bitmap.PixelWidth);
             cmd.Parameters.AddWithValue("$h", bitmap.PixelHeight);
             cmd.Parameters.AddWithValue("$size", fi.Length);
-            cmd.Parameters.AddWithValue("$source", string.IsNullOrWhiteSpace(source) ? "Captura" : source);
+            cmd.Parameters.AddWithValue("$source", source = string.IsNullOrWhiteSpace(source) ? "Captura" : source);
             var id = (long)(cmd.ExecuteScalar() ?? 0L);
             return new CaptureLibraryItem { Id = id, CreatedLocal = created, RelativePath = rel, FullPath = full, FileName = name, Width = bitmap.PixelWidth, Height = bitmap.PixelHeight, FileSize = fi.Length, Source = source };
         }
@@ -141,7 +141,7 @@ SELECT last_insert_rowid();
             cmd.Parameters.AddWithValue("$w", System.Math.Max(1, width));
             cmd.Parameters.AddWithValue("$h", System.Math.Max(1, height));
             cmd.Parameters.AddWithValue("$size", fi.Length);
-            cmd.Parameters.AddWithValue("$source", string.IsNullOrWhiteSpace(source) ? "Archivo" : source);
+            cmd.Parameters.AddWithValue("$source", source = string.IsNullOrWhiteSpace(source) ? "Archivo" : source);
             var id = (long)(cmd.ExecuteScalar() ?? 0L);
             return new CaptureLibraryItem { Id = id, CreatedLocal = created, RelativePath = rel, FullPath = full, FileName = name, Width = System.Math.Max(1, width), Height = System.Math.Max(1, height), FileSize = fi.Length, Source = source };
         }

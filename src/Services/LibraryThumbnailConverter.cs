@@ -21,9 +21,10 @@ public sealed class LibraryThumbnailConverter : IValueConverter
         if (value is not string path || string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             return null;
 
+        var cacheKey = path + "|" + parameter + "|" + File.GetLastWriteTimeUtc(path).Ticks;
         lock (Sync)
         {
-            if (Cache.TryGetValue(path, out var weak) && weak.TryGetTarget(out var existing))
+            if (Cache.TryGetValue(cacheKey, out var weak) && weak.TryGetTarget(out var existing))
                 return existing;
         }
 
@@ -44,7 +45,7 @@ public sealed class LibraryThumbnailConverter : IValueConverter
 
             lock (Sync)
             {
-                Cache[path] = new WeakReference<BitmapSource>(bitmap);
+                Cache[cacheKey] = new WeakReference<BitmapSource>(bitmap);
                 if (Cache.Count > 1200)
                 {
                     var stale = Cache.Where(x => !x.Value.TryGetTarget(out _)).Select(x => x.Key).Take(300).ToList();

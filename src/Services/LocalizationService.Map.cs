@@ -485,6 +485,7 @@ public static partial class LocalizationService
             ["Tarea"] = new[] { "Task", "Tâche", "Aufgabe", "Tarefa", "Attività" },
             ["Preciso"] = new[] { "Precise", "Précis", "Präzise", "Preciso", "Preciso" },
             ["Historial vaciado."] = new[] { "History cleared.", "Historique vidé.", "Verlauf geleert.", "Histórico limpo.", "Cronologia svuotata." },
+            ["No se pudo vaciar el historial."] = new[] { "The history could not be cleared.", "Impossible de vider l’historique.", "Der Verlauf konnte nicht geleert werden.", "Não foi possível limpar o histórico.", "Impossibile svuotare la cronologia." },
             ["Ventana"] = new[] { "Window", "Fenêtre", "Fenster", "Janela", "Finestra" },
             ["B fijado en {0} · distancia {1}."] = new[] { "B fixed at {0} · distance {1}.", "B fixé en {0} · distance {1}.", "B bei {0} fixiert · Abstand {1}.", "B fixado em {0} · distância {1}.", "B fissato in {0} · distanza {1}." },
             ["Color HEX preparado/aplicado."] = new[] { "HEX colour ready/applied.", "Couleur HEX prête/appliquée.", "HEX-Farbe bereit/angewendet.", "Cor HEX preparada/aplicada.", "Colore HEX pronto/applicato." },

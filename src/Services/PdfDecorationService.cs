@@ -67,7 +67,7 @@ public static class PdfDecorationService
         var foreground = solid ? Brushes.White : brush;
         var formatted = MakeText(value.ToUpperInvariant(), Math.Clamp(Math.Min(width, height) * 0.036, 20, 42), foreground, FontWeights.Bold);
         double padX = 17, padY = 12;
-        double stampWidth = Math.Clamp(formatted.Width + padX * 2, 150, Math.Min(width * 0.8, 620));
+        double stampWidth = Math.Clamp(formatted.Width + padX * 2, Math.Min(150, width * 0.8), Math.Min(width * 0.8, 620));
         double stampHeight = Math.Clamp(formatted.Height + padY * 2, 54, 110);
         var location = WatermarkService.Position(s.PdfStampPosition, width, height, stampWidth, stampHeight, 24, 24);
         var rect = new Rect(location.X, location.Y, stampWidth, stampHeight);

@@ -341,9 +341,9 @@ public static class PdfExportService
             .Replace("{session}", sessionId, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string EnsurePdfExtension(string path)
+    public static string EnsurePdfExtension(string path)
     {
-        return Path.ChangeExtension(path, ".pdf");
+        return path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? path : path + ".pdf";
     }
 
     private static string Sanitize(string fileName)

@@ -146,7 +146,9 @@ public partial class AiAssistantWindow : Window
 
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
+        var prompt = PromptBox.Text;
         new SettingsWindow { Owner = this }.ShowDialog();
         AiAssistantWindow_Loaded(this, new RoutedEventArgs());
+        PromptBox.Text = prompt;
     }
 }

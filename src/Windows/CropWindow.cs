@@ -101,13 +101,13 @@ public partial class CropWindow : Window
             double cy = r0.Y + r0.Height / 2;
             if (t.Tag?.ToString() is "L" or "R")
             {
-                double h = r0.Width / ratio;
-                r0 = new Rect(r0.X, Math.Clamp(cy - h / 2, 0, Math.Max(0, Root.Height - h)), r0.Width, Math.Min(h, Root.Height));
+                double h = Math.Min(r0.Width / ratio, Root.Height), w = h * ratio;
+                r0 = new Rect(t.Tag?.ToString() == "L" ? r0.Right - w : r0.X, Math.Clamp(cy - h / 2, 0, Math.Max(0, Root.Height - h)), w, h);
             }
             else
             {
-                double w = r0.Height * ratio;
-                r0 = new Rect(Math.Clamp(cx - w / 2, 0, Math.Max(0, Root.Width - w)), r0.Y, Math.Min(w, Root.Width), r0.Height);
+                double w = Math.Min(r0.Height * ratio, Root.Width), h = w / ratio;
+                r0 = new Rect(Math.Clamp(cx - w / 2, 0, Math.Max(0, Root.Width - w)), t.Tag?.ToString() == "T" ? r0.Bottom - h : r0.Y, w, h);
             }
         }
         SetRect(r0);
@@ -226,7 +226,7 @@ public partial class CropWindow : Window
         y = Math.Clamp(y, 0, Math.Max(0, Root.Height - 1));
         w = Math.Clamp(w, 2, Math.Max(2, Root.Width - x));
         h = Math.Clamp(h, 2, Math.Max(2, Root.Height - y));
-        if (_aspectRatio is { } ratio) h = Math.Min(Root.Height - y, w / ratio);
+        if (_aspectRatio is { } ratio) { h = Math.Min(Root.Height - y, w / ratio); w = h * ratio; }
         SetRect(new Rect(x, y, w, h));
         ShowHandles();
     }
@@ -250,6 +250,7 @@ public partial class CropWindow : Window
     {
         if (e.Key == System.Windows.Input.Key.Escape) { DialogResult = false; Close(); return; }
         if (e.Key == System.Windows.Input.Key.Enter) { Crop_Click(this, new RoutedEventArgs()); return; }
+        if (e.OriginalSource is TextBox) return;
         if (e.Key == System.Windows.Input.Key.Delete) { ClearSelection(); return; }
         if (!HasSelection()) return;
         var step = System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift) ? 10 : 1;

@@ -355,7 +355,7 @@ public partial class EditorWindow : Window
         if (applied)
         {
             if (item.Payload is Border textBox && string.Equals(textBox.Tag?.ToString(), "Text", StringComparison.OrdinalIgnoreCase))
-                textBox.Background = TextBackgroundBox.IsChecked == true ? new SolidColorBrush(Color.FromArgb(218, 255, 255, 255)) : Brushes.Transparent;
+                textBox.Background = TextBackgroundBox.IsChecked == true ? textBox.Background : Brushes.Transparent;
         }
 
         if (applied)

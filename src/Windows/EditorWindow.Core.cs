@@ -84,12 +84,12 @@ public partial class EditorWindow
         {
             if (additive && _selectedItems.Contains(item) && _selectedItems.Count > 1)
             {
-                _selectedItems.Remove(item);
-                item = _selectedItems.Last();
+                _selectedItems.RemoveWhere(x => x == item || (x.GroupId is not null && x.GroupId == item.GroupId));
+                item = _selectedItems.LastOrDefault();
             }
             else _selectedItems.Add(item);
             // Seleccionar un objeto de un grupo selecciona el grupo entero.
-            if (item.GroupId is { } group)
+            if (item?.GroupId is { } group)
                 foreach (var member in Items.Where(x => x.GroupId == group)) _selectedItems.Add(member);
         }
         _selected = item is not null && ObjectCanvas.Children.Contains(item) ? item : null;

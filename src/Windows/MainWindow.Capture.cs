@@ -325,11 +325,18 @@ public partial class MainWindow
     private async Task VoiceCaptureAsync(string target, bool read)
     {
         var s = App.Settings.Current;
+        if (_capturing) return;
+        _capturing = true;
         bool wasVisible = IsVisible && WindowState != WindowState.Minimized;
-        await HideForCaptureAsync(wasVisible);
-        var (image, source) = await GrabAsync(target is "CurrentMonitor" or "AllScreens" or "ActiveWindow" ? target : "CurrentMonitor");
-        if (image is null) { if (wasVisible) ShowFromTray(); return; }
-        AfterCapture(image, source, wasVisible);
+        try
+        {
+            await HideForCaptureAsync(wasVisible);
+            var (image, source) = await GrabAsync(target is "CurrentMonitor" or "AllScreens" or "ActiveWindow" ? target : "CurrentMonitor");
+            if (image is null) { if (wasVisible) ShowFromTray(); return; }
+            AfterCapture(image, source, wasVisible);
+        }
+        catch { if (wasVisible) ShowFromTray(); throw; }
+        finally { _capturing = false; }
         if (string.Equals(s.VoiceAfterCaptureAction, "Pin", StringComparison.OrdinalIgnoreCase) && _lastCapture is not null)
         {
             var pin = new PinWindow(_lastCapture);
@@ -338,7 +345,7 @@ public partial class MainWindow
         }
         if (s.AccessibilityVoiceModeEnabled && s.AccessibilityVoiceConfirmActions && !read)
             await AccessibilitySpeechService.SpeakAsync(LocalizationService.T("Captura realizada."));
-        if (read && _lastCapture is not null) await ReadCaptureAsync(_lastCapture);
+        if (read && !s.ReadAloudAfterCapture && _lastCapture is not null) await ReadCaptureAsync(_lastCapture);
     }
 
     private static void SpeakError(string message)

@@ -147,10 +147,11 @@ public partial class MainWindow : Window
     private void ClearHistory_Click(object sender, RoutedEventArgs e)
     {
         if (MessageBox.Show(LocalizationService.T("¿Vaciar el historial local de capturas?"), LocalizationService.T("Historial"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        bool cleared = true;
         try { _history.Clear(); }
-        catch (IOException ex) { DiagnosticLog.Write("No se pudo vaciar el historial.", ex); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { cleared = false; DiagnosticLog.Write("No se pudo vaciar el historial.", ex); }
         RefreshHistory();
-        SetStatus("Historial vaciado.");
+        SetStatus(cleared ? "Historial vaciado." : "No se pudo vaciar el historial.");
     }
 
     private void HistoryList_MouseDoubleClick(object sender, MouseButtonEventArgs e)

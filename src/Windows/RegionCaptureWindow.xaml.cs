@@ -567,7 +567,7 @@ public partial class RegionCaptureWindow : Window
             App.Settings.Current.RegionLockAspectRatio = true;
             ApplyAspectToCurrentSelection();
         }
-        else if (AspectLockCheck.IsChecked == true)
+        else if (AspectLockCheck.IsChecked == true && _selectionMode != RegionSelectionMode.FixedSize)
         {
             _lockedAspectRatio = ResolveRequestedAspectRatio();
             _selectionMode = RegionSelectionMode.FixedAspect;

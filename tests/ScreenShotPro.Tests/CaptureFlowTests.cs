@@ -42,6 +42,12 @@ public sealed class CaptureFlowTests : IDisposable
     }
 
     [Theory]
+    [InlineData("Informe v1.2 {yyyyMMdd}", "Informe v1.2 20260301.pdf")]
+    [InlineData("Informe.pdf", "Informe.pdf")]
+    public void Pdf_file_name_keeps_its_dots_and_ends_in_one_pdf_extension(string pattern, string expected)
+        => Assert.Equal(expected, PdfExportService.EnsurePdfExtension(PdfExportService.ExpandPattern(pattern, new DateTime(2026, 3, 1), "")));
+
+    [Theory]
     [InlineData("captura la región", "Captura la region.", false, VoiceCommand.Capture)]
     [InlineData("Captura monitor", "captura la pantalla ahora", true, VoiceCommand.CaptureMonitor)]
     [InlineData("describe la captura", "captura la pantalla ahora", false, VoiceCommand.None)]
