@@ -706,8 +706,8 @@ public static class AiVisionService
             for (var x = 0; x < 64; x++)
             {
                 var i = (y * 64 + x) * 4;
-                var isBorder = x >= 18 && x <= 45 && y >= 18 && y <= 45;
-                var tone = isBorder ? (byte)0x3C : (byte)0xEE;
+                var inSquare = x >= 18 && x <= 45 && y >= 18 && y <= 45;
+                var tone = inSquare ? (byte)0x3C : (byte)0xEE;
                 pixels[i] = tone;
                 pixels[i + 1] = tone;
                 pixels[i + 2] = tone;

@@ -66,7 +66,7 @@ public static partial class LocalizationService
         // Los nuevos idiomas usan diccionarios planos (Spanish Key)
         if (_language is "ca" or "eu" or "gl" or "va" or "ja" or "zh")
         {
-            if (ExtraLocalization.TryGet(spanish, _language, out var val1)) return val1;
+            if (ExtraLocalization.TryGet(spanish, _language, out var extra)) return extra;
             
             if (Map.TryGetValue(spanish, out var enOnly) && enOnly.Length > 0) return enOnly[0];
             return spanish;

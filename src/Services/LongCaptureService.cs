@@ -152,14 +152,14 @@ namespace ScreenShotPro.Services
                 }
             }
 
-            int coarseTop = Math.Max(0, bestTop - 18);
+            int topRefineStart = Math.Max(0, bestTop - 18);
             int topRefineStop = Math.Min(maxTop, bestTop + 18);
-            int coarseOverlap = Math.Max(minOverlap, bestOverlap - 12);
+            int overlapRefineStart = Math.Max(minOverlap, bestOverlap - 12);
             int overlapRefineStop = Math.Min(compareHeight - 10, bestOverlap + 12);
-            for (int top = coarseTop; top <= topRefineStop; top += 2)
+            for (int top = topRefineStart; top <= topRefineStop; top += 2)
             {
                 int maxOverlap = Math.Min(compareHeight - top - 10, overlapRefineStop);
-                for (int overlap = coarseOverlap; overlap <= maxOverlap; overlap += 2)
+                for (int overlap = overlapRefineStart; overlap <= maxOverlap; overlap += 2)
                 {
                     double score = Score(prevBytes, curBytes, prevStride, curStride, compareWidth, previous.PixelHeight, overlap, top);
                     if (score < best) { best = score; bestOverlap = overlap; bestTop = top; }

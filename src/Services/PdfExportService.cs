@@ -43,7 +43,7 @@ public static class PdfExportService
         return new PdfExportResult(path, 1, false);
     }
 
-    public static void SaveSingle(WinMedia.Imaging.BitmapSource bitmap, string path)
+    public static void SaveSingle(BitmapSource bitmap, string path)
     {
         Save(path, new[] { bitmap });
     }
@@ -181,8 +181,8 @@ public static class PdfExportService
         void EndObj() => Write("endobj\n");
 
         Write("%PDF-1.4\n%ScreenShotPRO\n");
-        var firstImageObject = 3;
-        var lastObject = firstImageObject + pages.Count * 3 - 1;
+        var firstPageObject = 3;
+        var lastObject = firstPageObject + pages.Count * 3 - 1;
         var infoObject = lastObject + 1;
 
         BeginObj(1);
@@ -191,14 +191,14 @@ public static class PdfExportService
 
         BeginObj(2);
         var kids = string.Join(" ", Enumerable.Range(0, pages.Count)
-            .Select(i => $"{firstImageObject + i * 3} 0 R"));
+            .Select(i => $"{firstPageObject + i * 3} 0 R"));
         Write($"<< /Type /Pages /Count {pages.Count} /Kids [ {kids} ] >>\n");
         EndObj();
 
         for (var index = 0; index < pages.Count; index++)
         {
             var page = pages[index];
-            var pageObject = firstImageObject + index * 3;
+            var pageObject = firstPageObject + index * 3;
             var contentObject = pageObject + 1;
             var imageObject = pageObject + 2;
 
@@ -251,8 +251,8 @@ public static class PdfExportService
     private static byte[] EncodeJpegOnWhite(BitmapSource source, int quality)
     {
         var rtb = FlattenOnWhite(source);
-        var encoder = new WinMedia.Imaging.JpegBitmapEncoder { QualityLevel = quality };
-        encoder.Frames.Add(WinMedia.Imaging.BitmapFrame.Create(rtb));
+        var encoder = new JpegBitmapEncoder { QualityLevel = quality };
+        encoder.Frames.Add(BitmapFrame.Create(rtb));
         using var ms = new MemoryStream();
         encoder.Save(ms);
         return ms.ToArray();
@@ -269,7 +269,7 @@ public static class PdfExportService
             dc.DrawRectangle(WinMedia.Brushes.White, null, new System.Windows.Rect(0, 0, width, height));
             dc.DrawImage(source, new System.Windows.Rect(0, 0, width, height));
         }
-        var rtb = new WinMedia.Imaging.RenderTargetBitmap(width, height, 96, 96, WinMedia.PixelFormats.Pbgra32);
+        var rtb = new RenderTargetBitmap(width, height, 96, 96, WinMedia.PixelFormats.Pbgra32);
         rtb.Render(visual);
         rtb.Freeze();
         return rtb;
@@ -285,11 +285,11 @@ public static class PdfExportService
             dc.DrawRectangle(WinMedia.Brushes.White, null, new System.Windows.Rect(0, 0, width, height));
             dc.DrawImage(source, new System.Windows.Rect(0, 0, width, height));
         }
-        var rtb = new WinMedia.Imaging.RenderTargetBitmap(width, height, 96, 96, WinMedia.PixelFormats.Pbgra32);
+        var rtb = new RenderTargetBitmap(width, height, 96, 96, WinMedia.PixelFormats.Pbgra32);
         rtb.Render(visual);
         rtb.Freeze();
 
-        var converted = new WinMedia.Imaging.FormatConvertedBitmap(rtb, WinMedia.PixelFormats.Bgr24, null, 0);
+        var converted = new FormatConvertedBitmap(rtb, WinMedia.PixelFormats.Bgr24, null, 0);
         converted.Freeze();
         var stride = checked(width * 3);
         var pixels = new byte[checked(stride * height)];
@@ -313,7 +313,7 @@ public static class PdfExportService
 
     private static void SaveQueuePng(BitmapSource bitmap, string path)
     {
-        var encoder = new WinMedia.Imaging.PngBitmapEncoder();
+        var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
         using var fs = File.Create(path);
         encoder.Save(fs);
@@ -321,9 +321,9 @@ public static class PdfExportService
 
     internal static BitmapSource LoadBitmap(string path)
     {
-        var image = new WinMedia.Imaging.BitmapImage();
+        var image = new BitmapImage();
         image.BeginInit();
-        image.CacheOption = WinMedia.Imaging.BitmapCacheOption.OnLoad;
+        image.CacheOption = BitmapCacheOption.OnLoad;
         image.UriSource = new Uri(path);
         image.EndInit();
         image.Freeze();
