@@ -6,7 +6,7 @@ namespace ScreenShotPro.Controls;
 public sealed class CalloutVisual : FrameworkElement
 {
     public string Text { get; set; } = "Texto";
-    public Brush Fill { get; set; } = new SolidColorBrush(System.Windows.Media.Color.FromArgb(235, 255, 255, 255));
+    public Brush Fill { get; set; } = new SolidColorBrush(Color.FromArgb(235, 255, 255, 255));
     public Brush Stroke { get; set; } = Brushes.Red;
     public Brush TextBrush { get; set; } = Brushes.Black;
     public double StrokeThickness { get; set; } = 3;

@@ -13,10 +13,10 @@ namespace ScreenShotPro.Windows;
 public partial class EditorWindow
 {
     /// <summary>Estado de una búsqueda de guía magnética: la distancia máxima en píxeles.</summary>
-    private struct SnapSelection
+    private struct SnapSearch
     {
         public double tolerance;
-        public SnapSelection(double tolerance) => this.tolerance = tolerance;
+        public SnapSearch(double tolerance) => this.tolerance = tolerance;
     }
 
     private void FillEditorOptions()
@@ -347,7 +347,7 @@ public partial class EditorWindow
     private (double, double) SnapItem(DesignerItem item)
     {
         var r = BoundsOf(item);
-        var selection = new SnapSelection(Math.Max(1, App.Settings.Current.EditorSnapTolerance));
+        var search = new SnapSearch(Math.Max(1, App.Settings.Current.EditorSnapTolerance));
         var xs = new List<double> { 0, EditorSurface.Width / 2, EditorSurface.Width };
         var ys = new List<double> { 0, EditorSurface.Height / 2, EditorSurface.Height };
         foreach (var other in Items.Where(x => !_interactionStart.ContainsKey(x) && x != item))
@@ -356,8 +356,8 @@ public partial class EditorWindow
             xs.AddRange(new[] { o.Left, o.Left + o.Width / 2, o.Right });
             ys.AddRange(new[] { o.Top, o.Top + o.Height / 2, o.Bottom });
         }
-        var (dx, targetX) = ClosestSnap(new[] { r.Left, r.Left + r.Width / 2, r.Right }, xs, ref selection);
-        var (dy, targetY) = ClosestSnap(new[] { r.Top, r.Top + r.Height / 2, r.Bottom }, ys, ref selection);
+        var (dx, targetX) = ClosestSnap(new[] { r.Left, r.Left + r.Width / 2, r.Right }, xs, ref search);
+        var (dy, targetY) = ClosestSnap(new[] { r.Top, r.Top + r.Height / 2, r.Bottom }, ys, ref search);
         ShowGuide(VerticalSnapGuide, targetX, true);
         ShowGuide(HorizontalSnapGuide, targetY, false);
         return (dx, dy);

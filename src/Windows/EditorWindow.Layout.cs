@@ -1,22 +1,6 @@
-using Microsoft.Win32;
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.IO.Compression;
-using System.Speech.Synthesis;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ScreenShotPro;
-using ScreenShotPro.Models;
-using ScreenShotPro.Services;
-using WpfColor = System.Windows.Media.Color;
-using WpfColors = System.Windows.Media.Colors;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfBrushes = System.Windows.Media.Brushes;
-using PointF = System.Windows.Point;
-using WpfPoint = System.Windows.Point;
-using WpfImage = System.Windows.Controls.Image;
 
 namespace ScreenShotPro.Windows;
 
@@ -39,7 +23,7 @@ public partial class EditorWindow : Window
     private Border SurfaceHost;
     private ScaleTransform EditorScale;
     private Grid EditorSurface;
-    private WpfImage BaseImage;
+    private Image BaseImage;
     private Canvas ObjectCanvas;
     private Canvas GuideCanvas;
     private System.Windows.Shapes.Line VerticalSnapGuide;
@@ -170,10 +154,10 @@ public partial class EditorWindow : Window
         };
         EditorScroll.Content = SurfaceHost;
 
-        BaseImage = new WpfImage { Stretch = Stretch.Fill };
+        BaseImage = new Image { Stretch = Stretch.Fill };
         EditorSurface.Children.Add(BaseImage);
 
-        ObjectCanvas = new Canvas { Background = WpfBrushes.Transparent };
+        ObjectCanvas = new Canvas { Background = Brushes.Transparent };
         ObjectCanvas.PreviewMouseLeftButtonDown += Canvas_Down;
         ObjectCanvas.PreviewMouseMove += Canvas_Move;
         ObjectCanvas.PreviewMouseLeftButtonUp += Canvas_Up;
@@ -181,9 +165,9 @@ public partial class EditorWindow : Window
 
         GuideCanvas = new Canvas { IsHitTestVisible = false };
         EditorSurface.Children.Add(GuideCanvas);
-        VerticalSnapGuide = new System.Windows.Shapes.Line { Stroke = WpfBrushes.DeepPink, StrokeThickness = 1, Visibility = Visibility.Collapsed };
+        VerticalSnapGuide = new System.Windows.Shapes.Line { Stroke = Brushes.DeepPink, StrokeThickness = 1, Visibility = Visibility.Collapsed };
         GuideCanvas.Children.Add(VerticalSnapGuide);
-        HorizontalSnapGuide = new System.Windows.Shapes.Line { Stroke = WpfBrushes.DeepPink, StrokeThickness = 1, Visibility = Visibility.Collapsed };
+        HorizontalSnapGuide = new System.Windows.Shapes.Line { Stroke = Brushes.DeepPink, StrokeThickness = 1, Visibility = Visibility.Collapsed };
         GuideCanvas.Children.Add(HorizontalSnapGuide);
 
         var propertiesScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -238,7 +222,7 @@ public partial class EditorWindow : Window
             swatch.Width = 22;
             swatch.Height = 22;
             swatch.Tag = hex;
-            swatch.Background = new SolidColorBrush((WpfColor)System.Windows.Media.ColorConverter.ConvertFromString(hex));
+            swatch.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         }
 
         AddCaption(properties, "Color");
@@ -384,9 +368,9 @@ public partial class EditorWindow : Window
         return content;
     }
 
-    private static (double Delta, double? Target) ClosestSnap(double[] sources, List<double> targets, ref SnapSelection selection)
+    private static (double Delta, double? Target) ClosestSnap(double[] sources, List<double> targets, ref SnapSearch search)
     {
-        var bestDelta = selection.tolerance + 1;
+        var bestDelta = search.tolerance + 1;
         var bestDeltaValue = 0.0;
         double? bestTarget = null;
 
@@ -406,6 +390,6 @@ public partial class EditorWindow : Window
             }
         }
 
-        return bestDelta <= selection.tolerance ? (bestDeltaValue, bestTarget) : (0, null);
+        return bestDelta <= search.tolerance ? (bestDeltaValue, bestTarget) : (0, null);
     }
 }

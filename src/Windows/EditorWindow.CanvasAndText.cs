@@ -1,16 +1,10 @@
-using System;
-using System.Linq;
 using ScreenShotPro.Services;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.Windows.Shell;
-using Microsoft.Win32;
 using ScreenShotPro.Controls;
-using ScreenShotPro.Models;
 
 namespace ScreenShotPro.Windows;
 
@@ -136,8 +130,8 @@ public partial class EditorWindow : Window
     private void ZoomSlider_ValueChanged(object s, RoutedPropertyChangedEventArgs<double> e)
     {
         if (EditorScale == null || ZoomText == null) return;
-        var s2 = Math.Clamp(e.NewValue / 100, .25, 3);
-        EditorScale.ScaleX = EditorScale.ScaleY = s2;
+        var scale = Math.Clamp(e.NewValue / 100, .25, 3);
+        EditorScale.ScaleX = EditorScale.ScaleY = scale;
         ZoomText.Text = $"{Math.Round(e.NewValue)} %";
         if (IsLoaded && App.Settings.Current.EditorRememberZoom && !App.Settings.Current.EditorAutoFitOnOpen)
             App.Settings.Current.EditorLastZoom = e.NewValue;
@@ -191,7 +185,7 @@ public partial class EditorWindow : Window
         var before = CaptureVisualState(container);
         var oldPadding = container.Padding;
         var useBackground = TextBackgroundBox.IsChecked == true;
-        string hex = (TextBackgroundColorBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "#FFFFFF";
+        string hex = (TextBackgroundColorBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "#FFFFFF";
         Color color;
         try { color = (Color)ColorConverter.ConvertFromString(hex); } catch { color = Colors.White; }
         byte opacity = (byte)Math.Clamp((int)Math.Round(TextBackgroundOpacitySlider.Value * 255), 0, 255);
