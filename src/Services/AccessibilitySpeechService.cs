@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Speech.Synthesis;
 using System.Windows.Media.Imaging;
 

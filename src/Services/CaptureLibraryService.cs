@@ -1,8 +1,5 @@
-using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Windows.Media.Imaging;
 using Microsoft.Data.Sqlite;
 using ScreenShotPro.Models;
@@ -19,7 +16,7 @@ public static class CaptureLibraryService
         {
             var configured = App.Settings.Current.CaptureLibraryFolder?.Trim();
             if (!string.IsNullOrWhiteSpace(configured)) return configured;
-            return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures), "ScreenShot PRO", "Biblioteca");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "ScreenShot PRO", "Biblioteca");
         }
     }
 
@@ -62,7 +59,7 @@ CREATE INDEX IF NOT EXISTS IX_Captures_Source ON Captures(Source);
         check.CommandText = "PRAGMA table_info(Captures)";
         using var reader = check.ExecuteReader();
         bool exists = false;
-        while (reader.Read()) if (string.Equals(reader.GetString(1), name, System.StringComparison.OrdinalIgnoreCase)) { exists = true; break; }
+        while (reader.Read()) if (string.Equals(reader.GetString(1), name, StringComparison.OrdinalIgnoreCase)) { exists = true; break; }
         reader.Close();
         if (exists) return;
         using var alter = cn.CreateCommand();
@@ -76,11 +73,11 @@ CREATE INDEX IF NOT EXISTS IX_Captures_Source ON Captures(Source);
         lock (Sync)
         {
             EnsureReady();
-            var created = System.DateTime.Now;
+            var created = DateTime.Now;
             var folder = App.Settings.Current.CaptureLibraryUseMonthlyFolders ? Path.Combine("Capturas", created.ToString("yyyy-MM")) : "Capturas";
             var dir = Path.Combine(RootFolder, folder);
             Directory.CreateDirectory(dir);
-            var name = $"ScreenShot_{created:yyyy-MM-dd_HH-mm-ss-fff}_{System.Guid.NewGuid().ToString("N")[..6]}.png";
+            var name = $"ScreenShot_{created:yyyy-MM-dd_HH-mm-ss-fff}_{Guid.NewGuid().ToString("N")[..6]}.png";
             var full = Path.Combine(dir, name);
             var rel = Path.GetRelativePath(RootFolder, full);
 
@@ -115,14 +112,14 @@ SELECT last_insert_rowid();
         lock (Sync)
         {
             EnsureReady();
-            var created = System.DateTime.Now;
+            var created = DateTime.Now;
             var folder = App.Settings.Current.CaptureLibraryUseMonthlyFolders ? Path.Combine("Capturas", created.ToString("yyyy-MM")) : "Capturas";
             var dir = Path.Combine(RootFolder, folder);
             Directory.CreateDirectory(dir);
 
             var extension = Path.GetExtension(sourceFilePath);
             if (string.IsNullOrWhiteSpace(extension)) extension = ".bin";
-            var name = $"ScreenShot_{created:yyyy-MM-dd_HH-mm-ss-fff}_{System.Guid.NewGuid().ToString("N")[..6]}{extension.ToLowerInvariant()}";
+            var name = $"ScreenShot_{created:yyyy-MM-dd_HH-mm-ss-fff}_{Guid.NewGuid().ToString("N")[..6]}{extension.ToLowerInvariant()}";
             var full = Path.Combine(dir, name);
             File.Copy(sourceFilePath, full, overwrite: false);
             var rel = Path.GetRelativePath(RootFolder, full);
@@ -138,12 +135,12 @@ SELECT last_insert_rowid();
             cmd.Parameters.AddWithValue("$created", created.ToString("O"));
             cmd.Parameters.AddWithValue("$path", rel);
             cmd.Parameters.AddWithValue("$file", name);
-            cmd.Parameters.AddWithValue("$w", System.Math.Max(1, width));
-            cmd.Parameters.AddWithValue("$h", System.Math.Max(1, height));
+            cmd.Parameters.AddWithValue("$w", Math.Max(1, width));
+            cmd.Parameters.AddWithValue("$h", Math.Max(1, height));
             cmd.Parameters.AddWithValue("$size", fi.Length);
             cmd.Parameters.AddWithValue("$source", source = string.IsNullOrWhiteSpace(source) ? "Archivo" : source);
             var id = (long)(cmd.ExecuteScalar() ?? 0L);
-            return new CaptureLibraryItem { Id = id, CreatedLocal = created, RelativePath = rel, FullPath = full, FileName = name, Width = System.Math.Max(1, width), Height = System.Math.Max(1, height), FileSize = fi.Length, Source = source };
+            return new CaptureLibraryItem { Id = id, CreatedLocal = created, RelativePath = rel, FullPath = full, FileName = name, Width = Math.Max(1, width), Height = Math.Max(1, height), FileSize = fi.Length, Source = source };
         }
     }
 
@@ -176,7 +173,7 @@ SELECT last_insert_rowid();
             if (!string.IsNullOrWhiteSpace(options.FileType))
             {
                 var normalized = options.FileType.Trim().TrimStart('.');
-                if (normalized.Equals("JPG", System.StringComparison.OrdinalIgnoreCase) || normalized.Equals("JPEG", System.StringComparison.OrdinalIgnoreCase))
+                if (normalized.Equals("JPG", StringComparison.OrdinalIgnoreCase) || normalized.Equals("JPEG", StringComparison.OrdinalIgnoreCase))
                 {
                     where.Add("(FileName LIKE $typeJpg OR FileName LIKE $typeJpeg)");
                     cmd.Parameters.AddWithValue("$typeJpg", "%.jpg");
@@ -219,7 +216,7 @@ SELECT last_insert_rowid();
             cmd.CommandText = $"SELECT Id,CreatedLocal,RelativePath,FileName,Width,Height,FileSize,Source,Tags,Notes,OcrText,Favorite FROM Captures" +
                               (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "") +
                               $" ORDER BY {orderBy} LIMIT $limit";
-            cmd.Parameters.AddWithValue("$limit", System.Math.Clamp(options.Limit, 1, 10000));
+            cmd.Parameters.AddWithValue("$limit", Math.Clamp(options.Limit, 1, 10000));
             var list = new List<CaptureLibraryItem>();
             using var rd = cmd.ExecuteReader();
             while (rd.Read()) list.Add(Read(rd));
@@ -314,7 +311,7 @@ SELECT last_insert_rowid();
             {
                 var full = ResolvePath(item);
                 try { if (File.Exists(full)) File.Delete(full); }
-                catch (System.Exception ex) { DiagnosticLog.Write("No se pudo borrar el archivo de Biblioteca.", ex); }
+                catch (Exception ex) { DiagnosticLog.Write("No se pudo borrar el archivo de Biblioteca.", ex); }
             }
         }
     }
@@ -365,12 +362,12 @@ SELECT last_insert_rowid();
 
     private static CaptureLibraryItem Read(SqliteDataReader rd)
     {
-        System.DateTime.TryParse(rd.GetString(1), null, DateTimeStyles.RoundtripKind, out var created);
+        DateTime.TryParse(rd.GetString(1), null, DateTimeStyles.RoundtripKind, out var created);
         var rel = rd.GetString(2);
         return new CaptureLibraryItem
         {
             Id = rd.GetInt64(0),
-            CreatedLocal = created == default ? System.DateTime.Now : created,
+            CreatedLocal = created == default ? DateTime.Now : created,
             RelativePath = rel,
             FullPath = Path.Combine(RootFolder, rel),
             FileName = rd.GetString(3),

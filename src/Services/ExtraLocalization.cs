@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Windows;
-
 namespace ScreenShotPro.Services;
 
 /// <summary>
@@ -41,7 +38,7 @@ internal static class ExtraLocalization
         return Map.ContainsKey(key);
     }
 
-    internal static readonly Dictionary<string, string[]> Map = new(System.StringComparer.Ordinal)
+    internal static readonly Dictionary<string, string[]> Map = new(StringComparer.Ordinal)
     {
         ["Región"] = new[] { "Regió", "Eremua", "Rexión", "Regió", "範囲", "区域" },
         ["Aplicar tamaño"] = new[] { "Aplicar mida", "Aplikatu tamaina", "Aplicar tamaño", "Aplicar grandària", "サイズを適用", "应用尺寸" },

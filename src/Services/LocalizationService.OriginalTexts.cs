@@ -1,13 +1,3 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using Application = System.Windows.Application;
-using Brush = System.Windows.Media.Brush;
-using Color = System.Windows.Media.Color;
-using ColorConverter = System.Windows.Media.ColorConverter;
-
 namespace ScreenShotPro.Services
 {
     public static partial class LocalizationService

@@ -1,7 +1,4 @@
-using System;
 using System.Globalization;
-using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -166,7 +163,7 @@ public static partial class LocalizationService
                 ApplyObject(item, visited);
 
         if (obj is DependencyObject dependencyObject)
-            foreach (var child in System.Windows.LogicalTreeHelper.GetChildren(dependencyObject).OfType<object>())
+            foreach (var child in LogicalTreeHelper.GetChildren(dependencyObject).OfType<object>())
                 ApplyObject(child, visited);
     }
 

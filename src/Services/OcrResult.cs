@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace ScreenShotPro.Services
 {
     public sealed record OcrLanguageInfo(string Tag, string DisplayName);

@@ -1,7 +1,4 @@
 using System.Windows;
-using Windows.Graphics.Imaging;
-using Windows.Media.Ocr;
-using Windows.Storage.Streams;
 
 namespace ScreenShotPro.Services
 {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Security.Cryptography;
 using System.Windows.Media.Imaging;
-using ScreenShotPro.Models;
 using WinMedia = System.Windows.Media;
 
 namespace ScreenShotPro.Services;

@@ -1,4 +1,3 @@
-using System.Windows;
 using Forms = System.Windows.Forms;
 
 namespace ScreenShotPro.Services;
