@@ -1,6 +1,3 @@
-using System;
-using Microsoft.Win32;
-using ScreenShotPro.Models;
 using ScreenShotPro.Services;
 using System.Windows;
 using System.Windows.Controls;
@@ -14,7 +11,7 @@ public partial class SettingsWindow : Window
         var silent = SilentCaptureModeBox.IsChecked == true;
         QuickBarBox.IsEnabled = !silent;
         QuickBarCloseBox.IsEnabled = !silent && QuickBarBox.IsChecked == true;
-        QuickBarBox.ToolTip = silent ? Services.LocalizationService.T("El modo captura silenciosa tiene prioridad y oculta siempre la barra rápida.") : null;
+        QuickBarBox.ToolTip = silent ? LocalizationService.T("El modo captura silenciosa tiene prioridad y oculta siempre la barra rápida.") : null;
         if (LongCaptureBlendBox != null && LongCaptureBlendPixelsBox != null)
             LongCaptureBlendPixelsBox.IsEnabled = LongCaptureBlendBox.IsChecked == true;
         var microphoneAllowed = MicrophoneAccessBox?.IsChecked == true;
@@ -23,8 +20,8 @@ public partial class SettingsWindow : Window
         if (VoiceMicrophoneHint != null)
         {
             VoiceMicrophoneHint.Text = microphoneAllowed
-                ? Services.LocalizationService.T("Micrófono permitido. Solo se escucha mientras la captura por voz o el modo accesible estén activos.")
-                : Services.LocalizationService.T("El micrófono está desactivado por privacidad. Puedes habilitarlo en Accesibilidad.");
+                ? LocalizationService.T("Micrófono permitido. Solo se escucha mientras la captura por voz o el modo accesible estén activos.")
+                : LocalizationService.T("El micrófono está desactivado por privacidad. Puedes habilitarlo en Accesibilidad.");
             VoiceMicrophoneHint.Foreground = TryFindResource(microphoneAllowed ? "SuccessBrush" : "TextSecondaryBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.Gray;
         }
         if (VoicePinPositionBox != null && VoicePinWidthBox != null && VoiceAfterActionBox != null)
@@ -72,14 +69,14 @@ public partial class SettingsWindow : Window
 
     private void ResetDefaults_Click(object sender, RoutedEventArgs e)
     {
-        if (MessageBox.Show(Services.LocalizationService.T("Se restaurarán las preferencias predeterminadas. No se borrarán capturas, archivos de la Biblioteca ni las claves de IA guardadas. ¿Continuar?"), Services.LocalizationService.T("Restablecer preferencias"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (MessageBox.Show(LocalizationService.T("Se restaurarán las preferencias predeterminadas. No se borrarán capturas, archivos de la Biblioteca ni las claves de IA guardadas. ¿Continuar?"), LocalizationService.T("Restablecer preferencias"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         App.Settings.ResetToDefaults(preserveUserData: true);
         _loadingValues = true;
         try { LoadValues(); }
         finally { _loadingValues = false; }
         ThemeService.Apply(App.Settings.Current);
-        Services.LocalizationService.Initialize(App.Settings.Current.Language);
-        Services.LocalizationService.ApplyAllOpenWindows();
+        LocalizationService.Initialize(App.Settings.Current.Language);
+        LocalizationService.ApplyAllOpenWindows();
         UpdateCaptureFlowUi();
         UpdateAccessibilityUi();
         UpdateDateOptionsUi();

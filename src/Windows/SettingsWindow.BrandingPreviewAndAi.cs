@@ -1,11 +1,9 @@
-using System;
 using System.IO;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using ScreenShotPro.Services;
-using ScreenShotPro;
 
 namespace ScreenShotPro.Windows;
 
@@ -17,7 +15,7 @@ public partial class SettingsWindow : Window
         {
             var text = value?.Trim() ?? "";
             if (!string.IsNullOrWhiteSpace(text))
-                _ = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(text);
+                _ = (Color)ColorConverter.ConvertFromString(text);
             return string.IsNullOrWhiteSpace(text) ? fallback : text;
         }
         catch { return fallback; }
@@ -28,36 +26,36 @@ public partial class SettingsWindow : Window
         if (!IsLoaded || BrandingPreviewImage is null) return;
         try
         {
-            var visual = new System.Windows.Media.DrawingVisual();
+            var visual = new DrawingVisual();
             using (var dc = visual.RenderOpen())
             {
-                var bg = new System.Windows.Media.LinearGradientBrush(
-                    System.Windows.Media.Color.FromRgb(241, 245, 249),
-                    System.Windows.Media.Color.FromRgb(224, 231, 255),
-                    new System.Windows.Point(0, 0), new System.Windows.Point(1, 1));
-                dc.DrawRectangle(bg, null, new System.Windows.Rect(0, 0, 720, 360));
-                dc.DrawRoundedRectangle(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 42)), null,
-                    new System.Windows.Rect(28, 26, 664, 62), 12, 12);
-                dc.DrawRoundedRectangle(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(124, 58, 237)), null,
-                    new System.Windows.Rect(48, 45, 170, 24), 8, 8);
-                var card = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255));
-                dc.DrawRoundedRectangle(card, null, new System.Windows.Rect(28, 108, 210, 218), 14, 14);
-                dc.DrawRoundedRectangle(card, null, new System.Windows.Rect(258, 108, 434, 218), 14, 14);
-                var line = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(203, 213, 225));
-                dc.DrawRoundedRectangle(line, null, new System.Windows.Rect(48, 132, 150, 18), 7, 7);
-                dc.DrawRoundedRectangle(line, null, new System.Windows.Rect(48, 164, 122, 14), 6, 6);
-                dc.DrawRoundedRectangle(line, null, new System.Windows.Rect(48, 194, 142, 14), 6, 6);
-                dc.DrawRoundedRectangle(line, null, new System.Windows.Rect(278, 132, 394, 18), 7, 7);
-                dc.DrawRoundedRectangle(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(226, 232, 240)), null,
-                    new System.Windows.Rect(278, 170, 394, 126), 10, 10);
-                dc.DrawRoundedRectangle(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(124, 58, 237)), null,
-                    new System.Windows.Rect(278, 308, 112, 12), 6, 6);
+                var bg = new LinearGradientBrush(
+                    Color.FromRgb(241, 245, 249),
+                    Color.FromRgb(224, 231, 255),
+                    new Point(0, 0), new Point(1, 1));
+                dc.DrawRectangle(bg, null, new Rect(0, 0, 720, 360));
+                dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(15, 23, 42)), null,
+                    new Rect(28, 26, 664, 62), 12, 12);
+                dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(124, 58, 237)), null,
+                    new Rect(48, 45, 170, 24), 8, 8);
+                var card = new SolidColorBrush(Color.FromRgb(255, 255, 255));
+                dc.DrawRoundedRectangle(card, null, new Rect(28, 108, 210, 218), 14, 14);
+                dc.DrawRoundedRectangle(card, null, new Rect(258, 108, 434, 218), 14, 14);
+                var line = new SolidColorBrush(Color.FromRgb(203, 213, 225));
+                dc.DrawRoundedRectangle(line, null, new Rect(48, 132, 150, 18), 7, 7);
+                dc.DrawRoundedRectangle(line, null, new Rect(48, 164, 122, 14), 6, 6);
+                dc.DrawRoundedRectangle(line, null, new Rect(48, 194, 142, 14), 6, 6);
+                dc.DrawRoundedRectangle(line, null, new Rect(278, 132, 394, 18), 7, 7);
+                dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(226, 232, 240)), null,
+                    new Rect(278, 170, 394, 126), 10, 10);
+                dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(124, 58, 237)), null,
+                    new Rect(278, 308, 112, 12), 6, 6);
             }
 
-            var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(720, 360, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            var bmp = new RenderTargetBitmap(720, 360, 96, 96, PixelFormats.Pbgra32);
             bmp.Render(visual);
             bmp.Freeze();
-            BrandingPreviewImage.Source = Services.WatermarkService.ApplyAutomatic(bmp);
+            BrandingPreviewImage.Source = WatermarkService.ApplyAutomatic(bmp);
             var states = 0;
             if (App.Settings.Current.AddDateTime) states++;
             if (!string.IsNullOrWhiteSpace(App.Settings.Current.WatermarkText)) states++;
@@ -143,7 +141,7 @@ public partial class SettingsWindow : Window
         try
         {
             var folder = string.IsNullOrWhiteSpace(PdfFolderBox.Text)
-                ? System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "ScreenShot PRO PDF")
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ScreenShot PRO PDF")
                 : PdfFolderBox.Text.Trim();
             Directory.CreateDirectory(folder);
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
@@ -168,7 +166,7 @@ public partial class SettingsWindow : Window
             AiTestSelectedButton.IsEnabled = false;
             AiTestStatusText.Text = "Probando " + AiVisionService.GetProviderDisplayName(provider, App.Settings.Current) + "…";
             var options = BuildAiTestOptions(provider);
-            using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(35));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(35));
             var result = await AiVisionService.TestProviderAsync(options, timeout.Token);
             var mode = result.TestedVision ? " · visión OK" : " · conexión OK";
             AiTestStatusText.Text = $"✓ {result.Provider} · {result.Model}{mode} · {result.Elapsed.TotalSeconds:0.0}s · {result.ResponsePreview}";

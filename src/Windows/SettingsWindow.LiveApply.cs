@@ -1,6 +1,5 @@
 using ScreenShotPro.Models;
 using ScreenShotPro.Services;
-using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -102,12 +101,12 @@ public partial class SettingsWindow : Window
         // Previsualización inmediata, sin guardar hasta pulsar Guardar.
         App.Settings.Current.AppTheme = theme;
         App.Settings.Current.FollowWindowsTheme = follow;
-        var preview = new Models.AppSettings { AppTheme = theme, FollowWindowsTheme = follow };
+        var preview = new AppSettings { AppTheme = theme, FollowWindowsTheme = follow };
         ThemeService.Apply(preview);
         UpdateActiveThemeText(preview);
     }
 
-    private void UpdateActiveThemeText(Models.AppSettings preview)
+    private void UpdateActiveThemeText(AppSettings preview)
     {
         if (ActiveThemeText == null) return;
         var effective = ThemeService.GetThemeDisplayName(ThemeService.ResolveThemeId(preview));
@@ -129,7 +128,7 @@ public partial class SettingsWindow : Window
         App.Settings.Current.Language = language;
         LocalizationService.Initialize(language);
         LocalizationService.ApplyAllOpenWindows();
-        UpdateActiveThemeText(new Models.AppSettings { AppTheme = SelectedTag(ThemeBox, "Light"), FollowWindowsTheme = FollowWindowsThemeBox.IsChecked == true });
+        UpdateActiveThemeText(new AppSettings { AppTheme = SelectedTag(ThemeBox, "Light"), FollowWindowsTheme = FollowWindowsThemeBox.IsChecked == true });
         App.Tray.RefreshLanguage();
     }
 
