@@ -1,7 +1,5 @@
-using System;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using System.Windows.Controls;
 using ScreenShotPro.Services;
 
 namespace ScreenShotPro.Windows;

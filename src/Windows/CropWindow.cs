@@ -1,7 +1,7 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using ScreenShotPro.Services;
 
 namespace ScreenShotPro.Windows;
 
@@ -211,7 +211,7 @@ public partial class CropWindow : Window
     {
         SetRect(new Rect(0, 0, Root.Width, Root.Height));
         ShowHandles();
-        if (!initial) StatusText.Text = ScreenShotPro.Services.LocalizationService.T("Se conservará toda la imagen.");
+        if (!initial) StatusText.Text = LocalizationService.T("Se conservará toda la imagen.");
     }
     private void Clear_Click(object sender, RoutedEventArgs e) => ClearSelection();
 
@@ -219,7 +219,7 @@ public partial class CropWindow : Window
     {
         if (!double.TryParse(XBox.Text, out var x) || !double.TryParse(YBox.Text, out var y) || !double.TryParse(WidthBox.Text, out var w) || !double.TryParse(HeightBox.Text, out var h))
         {
-            StatusText.Text = ScreenShotPro.Services.LocalizationService.T("Introduce coordenadas y tamaño válidos.");
+            StatusText.Text = LocalizationService.T("Introduce coordenadas y tamaño válidos.");
             return;
         }
         x = Math.Clamp(x, 0, Math.Max(0, Root.Width - 1));
@@ -233,12 +233,12 @@ public partial class CropWindow : Window
 
     private void Crop_Click(object s, RoutedEventArgs e)
     {
-        if (!HasSelection()) { StatusText.Text = ScreenShotPro.Services.LocalizationService.T("Selecciona primero una zona."); return; }
+        if (!HasSelection()) { StatusText.Text = LocalizationService.T("Selecciona primero una zona."); return; }
         var x = Math.Clamp((int)Math.Round(_selection.X), 0, _source.PixelWidth - 1);
         var y = Math.Clamp((int)Math.Round(_selection.Y), 0, _source.PixelHeight - 1);
         var w = Math.Clamp((int)Math.Round(_selection.Width), 1, _source.PixelWidth - x);
         var h = Math.Clamp((int)Math.Round(_selection.Height), 1, _source.PixelHeight - y);
-        var crop = new System.Windows.Media.Imaging.CroppedBitmap(_source, new System.Windows.Int32Rect(x, y, w, h));
+        var crop = new System.Windows.Media.Imaging.CroppedBitmap(_source, new Int32Rect(x, y, w, h));
         crop.Freeze();
         Result = crop;
         DialogResult = true;
@@ -267,6 +267,6 @@ public partial class CropWindow : Window
         _selection = Rect.Empty; Selection.Visibility = SizeBadge.Visibility = Visibility.Collapsed; HideHandles();
         SetDimVisibility(Visibility.Collapsed);
         XBox.Text = YBox.Text = WidthBox.Text = HeightBox.Text = "";
-        StatusText.Text = ScreenShotPro.Services.LocalizationService.T("Arrastra sobre la imagen para elegir qué quieres conservar.");
+        StatusText.Text = LocalizationService.T("Arrastra sobre la imagen para elegir qué quieres conservar.");
     }
 }

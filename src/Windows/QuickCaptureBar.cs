@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
@@ -67,13 +66,13 @@ public partial class QuickCaptureBar : Window
 
     private void Copy_Click(object s, RoutedEventArgs e)
     {
-        System.Windows.Clipboard.SetImage(_bitmap);
+        Clipboard.SetImage(_bitmap);
         AfterAction();
     }
 
     private void Save_Click(object s, RoutedEventArgs e)
     {
-        var dialog = new Microsoft.Win32.SaveFileDialog
+        var dialog = new SaveFileDialog
         {
             Filter = "PNG (*.png)|*.png|JPEG (*.jpg)|*.jpg",
             FileName = $"ScreenShot_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.png"
@@ -94,7 +93,7 @@ public partial class QuickCaptureBar : Window
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 Services.LocalizationService.T("No se pudo guardar la captura en PDF.") + "\n\n" + ex.Message,
                 "PDF · ScreenShot PRO",
                 MessageBoxButton.OK,
@@ -125,7 +124,7 @@ public partial class QuickCaptureBar : Window
     {
         var result = await Services.AccessibilitySpeechService.ReadCaptureAsync(_bitmap);
         if (!result.Success)
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 result.Message,
                 Services.LocalizationService.T("Leer captura"),
                 MessageBoxButton.OK,
@@ -136,7 +135,7 @@ public partial class QuickCaptureBar : Window
     {
         if (!App.Settings.Current.AiVisualEnabled)
         {
-            var answer = System.Windows.MessageBox.Show(
+            var answer = MessageBox.Show(
                 Services.LocalizationService.T("IA Visual PRO está desactivada. ¿Quieres abrir Preferencias para configurarla?"),
                 "IA Visual PRO",
                 MessageBoxButton.YesNo,
@@ -157,7 +156,7 @@ public partial class QuickCaptureBar : Window
             var results = Services.BarcodeService.Read(_bitmap);
             if (results.Count == 0)
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     Services.LocalizationService.T("No se encontró ningún QR o código de barras."),
                     "ScreenShot PRO",
                     MessageBoxButton.OK,
@@ -169,7 +168,7 @@ public partial class QuickCaptureBar : Window
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(ex.Message, "ScreenShot PRO", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(ex.Message, "ScreenShot PRO", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

@@ -1,13 +1,11 @@
-using System;
 using System.Globalization;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using ScreenShotPro.Models;
+using ScreenShotPro.Services;
 
 namespace ScreenShotPro.Windows
 {
@@ -35,7 +33,7 @@ namespace ScreenShotPro.Windows
                 _unit = settings.RulerUnit is "px" or "mm" or "cm" or "in" ? settings.RulerUnit : "px";
                 SelectUnit(_unit);
                 SetVertical(string.Equals(settings.RulerOrientation, "Vertical", StringComparison.OrdinalIgnoreCase), persist: false);
-                ScreenShotPro.Services.LocalizationService.Apply(this);
+                LocalizationService.Apply(this);
                 Draw();
                 UpdatePointerVisuals();
             };
@@ -115,8 +113,8 @@ namespace ScreenShotPro.Windows
                 CursorPill.Visibility = Visibility.Collapsed;
             }
             RulerHint.Text = enabled
-                ? ScreenShotPro.Services.LocalizationService.T("Seguimiento activo · clic fija A/B · flechas ajustan el último punto")
-                : ScreenShotPro.Services.LocalizationService.T("Clic: fija A/B · Flechas: ±1 · Shift+Flechas: ±10 · H/V orientación · L bloquear · D copiar distancia");
+                ? LocalizationService.T("Seguimiento activo · clic fija A/B · flechas ajustan el último punto")
+                : LocalizationService.T("Clic: fija A/B · Flechas: ±1 · Shift+Flechas: ±10 · H/V orientación · L bloquear · D copiar distancia");
         }
 
         private void Lock_Click(object s, RoutedEventArgs e)
@@ -131,8 +129,8 @@ namespace ScreenShotPro.Windows
             LockButton.IsChecked = value;
             LockMenu.IsChecked = value;
             LockButton.ToolTip = value
-                ? ScreenShotPro.Services.LocalizationService.T("Desbloquear posición y tamaño")
-                : ScreenShotPro.Services.LocalizationService.T("Bloquear posición y tamaño");
+                ? LocalizationService.T("Desbloquear posición y tamaño")
+                : LocalizationService.T("Bloquear posición y tamaño");
             ResizeMode = value ? ResizeMode.NoResize : ResizeMode.CanResizeWithGrip;
             if (persist) App.Settings.Current.RulerLocked = value;
         }
@@ -142,20 +140,20 @@ namespace ScreenShotPro.Windows
             int px = (int)Math.Round((_vertical ? Ticks.ActualHeight : Ticks.ActualWidth) * AxisScale());
             string text = FormatDistanceWithPixels(px);
             Clipboard.SetText(text);
-            RulerHint.Text = ScreenShotPro.Services.LocalizationService.F("Medida copiada: {0}", text);
+            RulerHint.Text = LocalizationService.F("Medida copiada: {0}", text);
         }
 
         private void CopyDistance_Click(object s, RoutedEventArgs e)
         {
             if (_pointA < 0 || _pointB < 0)
             {
-                RulerHint.Text = ScreenShotPro.Services.LocalizationService.T("Fija primero los puntos A y B.");
+                RulerHint.Text = LocalizationService.T("Fija primero los puntos A y B.");
                 return;
             }
             int distance = Math.Abs(_pointB - _pointA);
             string text = FormatDistanceWithPixels(distance);
             Clipboard.SetText(text);
-            RulerHint.Text = ScreenShotPro.Services.LocalizationService.F("Distancia A–B copiada: {0}", text);
+            RulerHint.Text = LocalizationService.F("Distancia A–B copiada: {0}", text);
         }
 
         private void ResetPointer_Click(object s, RoutedEventArgs e)
@@ -163,7 +161,7 @@ namespace ScreenShotPro.Windows
             _pointA = -1;
             _pointB = -1;
             UpdatePointerVisuals();
-            RulerHint.Text = ScreenShotPro.Services.LocalizationService.T("Medición A–B reiniciada.");
+            RulerHint.Text = LocalizationService.T("Medición A–B reiniciada.");
         }
 
         private void TopMost_Click(object s, RoutedEventArgs e)
@@ -235,7 +233,7 @@ namespace ScreenShotPro.Windows
 
 
 
-        private bool InsideTicks(System.Windows.Point p)
+        private bool InsideTicks(Point p)
             => p.X >= 0 && p.Y >= 0 && p.X <= Ticks.ActualWidth && p.Y <= Ticks.ActualHeight;
 
         private double AxisScale()
@@ -275,12 +273,12 @@ namespace ScreenShotPro.Windows
             {
                 _pointA = px;
                 _pointB = -1;
-                RulerHint.Text = ScreenShotPro.Services.LocalizationService.F("A fijado en {0}. Haz un segundo clic para fijar B.", FormatDistanceWithPixels(_pointA));
+                RulerHint.Text = LocalizationService.F("A fijado en {0}. Haz un segundo clic para fijar B.", FormatDistanceWithPixels(_pointA));
             }
             else
             {
                 _pointB = px;
-                RulerHint.Text = ScreenShotPro.Services.LocalizationService.F("B fijado en {0} · distancia {1}.", FormatDistanceWithPixels(_pointB), FormatDistanceWithPixels(Math.Abs(_pointB - _pointA)));
+                RulerHint.Text = LocalizationService.F("B fijado en {0} · distancia {1}.", FormatDistanceWithPixels(_pointB), FormatDistanceWithPixels(Math.Abs(_pointB - _pointA)));
             }
             UpdatePointerVisuals();
         }

@@ -24,7 +24,7 @@ public partial class SocialTemplateWindow : Window
     private BitmapSource Render()
     {
         PreviewSurface.UpdateLayout();
-        var bmp = new RenderTargetBitmap((int)PreviewSurface.Width, (int)PreviewSurface.Height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var bmp = new RenderTargetBitmap((int)PreviewSurface.Width, (int)PreviewSurface.Height, 96, 96, PixelFormats.Pbgra32);
         bmp.Render(PreviewSurface); bmp.Freeze(); return bmp;
     }
     private void Save_Click(object s, RoutedEventArgs e)

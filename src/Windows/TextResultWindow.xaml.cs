@@ -15,7 +15,7 @@ public partial class TextResultWindow : Window
 
     private void Copy_Click(object s, RoutedEventArgs e)
     {
-        System.Windows.Clipboard.SetText(ResultBox.Text);
+        Clipboard.SetText(ResultBox.Text);
         StateText.Text = LocalizationService.T("Copiado");
     }
 
@@ -39,7 +39,7 @@ public partial class TextResultWindow : Window
         catch (Exception ex)
         {
             StateText.Text = LocalizationService.T("No disponible");
-            System.Windows.MessageBox.Show(ex.Message, "Traducción", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(ex.Message, "Traducción", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 }
