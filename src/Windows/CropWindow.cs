@@ -1,21 +1,24 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
+using System.Windows.Shapes;
 using ScreenShotPro.Services;
 
 namespace ScreenShotPro.Windows;
 
 public partial class CropWindow : Window
 {
-    private readonly System.Windows.Media.Imaging.BitmapSource _source;
+    private readonly BitmapSource _source;
     private Point _start;
     private bool _dragging;
     private Rect _selection;
     private double? _aspectRatio;
     private bool _syncFields;
-    public System.Windows.Media.Imaging.BitmapSource Result { get; private set; } = null!;
+    public BitmapSource Result { get; private set; } = null!;
 
-    public CropWindow(System.Windows.Media.Imaging.BitmapSource source)
+    public CropWindow(BitmapSource source)
     {
         InitializeComponent(); _source = source;
         SourceImage.Source = source;
@@ -23,19 +26,19 @@ public partial class CropWindow : Window
         Root.Height = SourceImage.Height = source.PixelHeight;
         Loaded += (_, _) => FullImageSelection(true);
     }
-    private void Root_Down(object s, System.Windows.Input.MouseButtonEventArgs e)
+    private void Root_Down(object s, MouseButtonEventArgs e)
     {
         if (e.OriginalSource is Button || FindAncestor<Thumb>(e.OriginalSource as DependencyObject) != null) return;
         var p = Clamp(e.GetPosition(Root));
         if (HasSelection() && _selection.Contains(p)) return;
         _start = p; _dragging = true; HideHandles(); Root.CaptureMouse(); SetRect(new Rect(_start, _start)); e.Handled = true;
     }
-    private void Root_Move(object s, System.Windows.Input.MouseEventArgs e)
+    private void Root_Move(object s, MouseEventArgs e)
     {
         if (!_dragging) return;
         SetRect(BuildDragRect(_start, Clamp(e.GetPosition(Root))));
     }
-    private void Root_Up(object s, System.Windows.Input.MouseButtonEventArgs e)
+    private void Root_Up(object s, MouseButtonEventArgs e)
     {
         if (!_dragging) return; _dragging = false; Root.ReleaseMouseCapture(); SetRect(BuildDragRect(_start, Clamp(e.GetPosition(Root))));
         if (_selection.Width < 2 || _selection.Height < 2) ClearSelection(); else ShowHandles();
@@ -68,8 +71,8 @@ public partial class CropWindow : Window
         var anchor = tag switch { "TL" => new Point(_selection.Right, _selection.Bottom), "TR" => new Point(_selection.Left, _selection.Bottom), "BL" => new Point(_selection.Right, _selection.Top), _ => new Point(_selection.Left, _selection.Top) };
         var moving = tag switch { "TL" => new Point(_selection.Left + e.HorizontalChange, _selection.Top + e.VerticalChange), "TR" => new Point(_selection.Right + e.HorizontalChange, _selection.Top + e.VerticalChange), "BL" => new Point(_selection.Left + e.HorizontalChange, _selection.Bottom + e.VerticalChange), _ => new Point(_selection.Right + e.HorizontalChange, _selection.Bottom + e.VerticalChange) };
         moving = Clamp(moving);
-        var n = _aspectRatio is { } ratio ? BuildCornerAspectRect(anchor, moving, ratio) : RectFromPoints(anchor, moving);
-        if (n.Width >= 2 && n.Height >= 2) SetRect(n);
+        var rect = _aspectRatio is { } ratio ? BuildCornerAspectRect(anchor, moving, ratio) : RectFromPoints(anchor, moving);
+        if (rect.Width >= 2 && rect.Height >= 2) SetRect(rect);
         ShowHandles();
     }
     private Rect BuildCornerAspectRect(Point anchor, Point moving, double ratio)
@@ -86,31 +89,31 @@ public partial class CropWindow : Window
     private void Edge_DragDelta(object s, DragDeltaEventArgs e)
     {
         if (!HasSelection() || s is not Thumb t) return;
-        double l = _selection.Left, t0 = _selection.Top, r = _selection.Right, b = _selection.Bottom;
+        double left = _selection.Left, top = _selection.Top, right = _selection.Right, bottom = _selection.Bottom;
         switch (t.Tag?.ToString())
         {
-            case "L": l = Math.Clamp(l + e.HorizontalChange, 0, r - 2); break;
-            case "R": r = Math.Clamp(r + e.HorizontalChange, l + 2, Root.Width); break;
-            case "T": t0 = Math.Clamp(t0 + e.VerticalChange, 0, b - 2); break;
-            case "B": b = Math.Clamp(b + e.VerticalChange, t0 + 2, Root.Height); break;
+            case "L": left = Math.Clamp(left + e.HorizontalChange, 0, right - 2); break;
+            case "R": right = Math.Clamp(right + e.HorizontalChange, left + 2, Root.Width); break;
+            case "T": top = Math.Clamp(top + e.VerticalChange, 0, bottom - 2); break;
+            case "B": bottom = Math.Clamp(bottom + e.VerticalChange, top + 2, Root.Height); break;
         }
-        var r0 = new Rect(new Point(l, t0), new Point(r, b));
+        var rect = new Rect(new Point(left, top), new Point(right, bottom));
         if (_aspectRatio is { } ratio)
         {
-            double cx = r0.X + r0.Width / 2;
-            double cy = r0.Y + r0.Height / 2;
+            double cx = rect.X + rect.Width / 2;
+            double cy = rect.Y + rect.Height / 2;
             if (t.Tag?.ToString() is "L" or "R")
             {
-                double h = Math.Min(r0.Width / ratio, Root.Height), w = h * ratio;
-                r0 = new Rect(t.Tag?.ToString() == "L" ? r0.Right - w : r0.X, Math.Clamp(cy - h / 2, 0, Math.Max(0, Root.Height - h)), w, h);
+                double h = Math.Min(rect.Width / ratio, Root.Height), w = h * ratio;
+                rect = new Rect(t.Tag?.ToString() == "L" ? rect.Right - w : rect.X, Math.Clamp(cy - h / 2, 0, Math.Max(0, Root.Height - h)), w, h);
             }
             else
             {
-                double w = Math.Min(r0.Height * ratio, Root.Width), h = w / ratio;
-                r0 = new Rect(Math.Clamp(cx - w / 2, 0, Math.Max(0, Root.Width - w)), t.Tag?.ToString() == "T" ? r0.Bottom - h : r0.Y, w, h);
+                double w = Math.Min(rect.Height * ratio, Root.Width), h = w / ratio;
+                rect = new Rect(Math.Clamp(cx - w / 2, 0, Math.Max(0, Root.Width - w)), t.Tag?.ToString() == "T" ? rect.Bottom - h : rect.Y, w, h);
             }
         }
-        SetRect(r0);
+        SetRect(rect);
         ShowHandles();
     }
     private void SetRect(Rect r)
@@ -146,7 +149,7 @@ public partial class CropWindow : Window
         // Right strip (between top and bottom strips)
         SetCanvasRect(DimRight, _selection.Right, _selection.Top, Math.Max(0, Root.Width - _selection.Right), _selection.Height);
     }
-    private static void SetCanvasRect(System.Windows.Shapes.Rectangle r, double x, double y, double w, double h)
+    private static void SetCanvasRect(Rectangle r, double x, double y, double w, double h)
     {
         Canvas.SetLeft(r, x); Canvas.SetTop(r, y);
         r.Width = Math.Max(0, w); r.Height = Math.Max(0, h);
@@ -238,7 +241,7 @@ public partial class CropWindow : Window
         var y = Math.Clamp((int)Math.Round(_selection.Y), 0, _source.PixelHeight - 1);
         var w = Math.Clamp((int)Math.Round(_selection.Width), 1, _source.PixelWidth - x);
         var h = Math.Clamp((int)Math.Round(_selection.Height), 1, _source.PixelHeight - y);
-        var crop = new System.Windows.Media.Imaging.CroppedBitmap(_source, new Int32Rect(x, y, w, h));
+        var crop = new CroppedBitmap(_source, new Int32Rect(x, y, w, h));
         crop.Freeze();
         Result = crop;
         DialogResult = true;
@@ -246,16 +249,16 @@ public partial class CropWindow : Window
     }
     private void Cancel_Click(object s, RoutedEventArgs e) { DialogResult = false; Close(); }
 
-    private void Window_PreviewKeyDown(object s, System.Windows.Input.KeyEventArgs e)
+    private void Window_PreviewKeyDown(object s, KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Escape) { DialogResult = false; Close(); return; }
-        if (e.Key == System.Windows.Input.Key.Enter) { Crop_Click(this, new RoutedEventArgs()); return; }
+        if (e.Key == Key.Escape) { DialogResult = false; Close(); return; }
+        if (e.Key == Key.Enter) { Crop_Click(this, new RoutedEventArgs()); return; }
         if (e.OriginalSource is TextBox) return;
-        if (e.Key == System.Windows.Input.Key.Delete) { ClearSelection(); return; }
+        if (e.Key == Key.Delete) { ClearSelection(); return; }
         if (!HasSelection()) return;
-        var step = System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift) ? 10 : 1;
-        double dx = e.Key == System.Windows.Input.Key.Left ? -step : e.Key == System.Windows.Input.Key.Right ? step : 0;
-        double dy = e.Key == System.Windows.Input.Key.Up ? -step : e.Key == System.Windows.Input.Key.Down ? step : 0;
+        var step = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 10 : 1;
+        double dx = e.Key == Key.Left ? -step : e.Key == Key.Right ? step : 0;
+        double dy = e.Key == Key.Up ? -step : e.Key == Key.Down ? step : 0;
         if (dx == 0 && dy == 0) return;
         var x = Math.Clamp(_selection.X + dx, 0, Math.Max(0, Root.Width - _selection.Width));
         var y = Math.Clamp(_selection.Y + dy, 0, Math.Max(0, Root.Height - _selection.Height));

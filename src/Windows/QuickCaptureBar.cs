@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
+using ScreenShotPro.Services;
 
 namespace ScreenShotPro.Windows;
 
@@ -20,7 +21,7 @@ public partial class QuickCaptureBar : Window
 
         Loaded += (_, _) =>
         {
-            Services.LocalizationService.Apply(this);
+            LocalizationService.Apply(this);
 
             if (AiButton is not null)
             {
@@ -53,10 +54,6 @@ public partial class QuickCaptureBar : Window
         {
             if (e.LeftButton == MouseButtonState.Pressed) DragMove();
         };
-
-        Deactivated += (_, _) =>
-        {
-        };
     }
 
     private void AfterAction()
@@ -79,7 +76,7 @@ public partial class QuickCaptureBar : Window
         };
         if (dialog.ShowDialog() == true)
         {
-            Services.ImageFileService.Save(_bitmap, dialog.FileName);
+            ImageFileService.Save(_bitmap, dialog.FileName);
             AfterAction();
         }
     }
@@ -88,13 +85,13 @@ public partial class QuickCaptureBar : Window
     {
         try
         {
-            Services.PdfPostExportService.Handle(Services.PdfExportService.ExportCapture(_bitmap).Path);
+            PdfPostExportService.Handle(PdfExportService.ExportCapture(_bitmap).Path);
             AfterAction();
         }
         catch (Exception ex)
         {
             MessageBox.Show(
-                Services.LocalizationService.T("No se pudo guardar la captura en PDF.") + "\n\n" + ex.Message,
+                LocalizationService.T("No se pudo guardar la captura en PDF.") + "\n\n" + ex.Message,
                 "PDF · ScreenShot PRO",
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
@@ -122,11 +119,11 @@ public partial class QuickCaptureBar : Window
 
     private async void Read_Click(object s, RoutedEventArgs e)
     {
-        var result = await Services.AccessibilitySpeechService.ReadCaptureAsync(_bitmap);
+        var result = await AccessibilitySpeechService.ReadCaptureAsync(_bitmap);
         if (!result.Success)
             MessageBox.Show(
                 result.Message,
-                Services.LocalizationService.T("Leer captura"),
+                LocalizationService.T("Leer captura"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
     }
@@ -136,7 +133,7 @@ public partial class QuickCaptureBar : Window
         if (!App.Settings.Current.AiVisualEnabled)
         {
             var answer = MessageBox.Show(
-                Services.LocalizationService.T("IA Visual PRO está desactivada. ¿Quieres abrir Preferencias para configurarla?"),
+                LocalizationService.T("IA Visual PRO está desactivada. ¿Quieres abrir Preferencias para configurarla?"),
                 "IA Visual PRO",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
@@ -153,11 +150,11 @@ public partial class QuickCaptureBar : Window
     {
         try
         {
-            var results = Services.BarcodeService.Read(_bitmap);
+            var results = BarcodeService.Read(_bitmap);
             if (results.Count == 0)
             {
                 MessageBox.Show(
-                    Services.LocalizationService.T("No se encontró ningún QR o código de barras."),
+                    LocalizationService.T("No se encontró ningún QR o código de barras."),
                     "ScreenShot PRO",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);

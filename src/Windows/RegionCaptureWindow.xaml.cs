@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -78,8 +79,8 @@ public partial class RegionCaptureWindow : Window
         };
         MouseDoubleClick += (_, e) =>
         {
-            if (FindAncestor<System.Windows.Controls.Primitives.ButtonBase>(e.OriginalSource as DependencyObject) != null ||
-                FindAncestor<System.Windows.Controls.Primitives.Thumb>(e.OriginalSource as DependencyObject) != null ||
+            if (FindAncestor<ButtonBase>(e.OriginalSource as DependencyObject) != null ||
+                FindAncestor<Thumb>(e.OriginalSource as DependencyObject) != null ||
                 FindAncestor<TextBox>(e.OriginalSource as DependencyObject) != null ||
                 FindAncestor<ComboBox>(e.OriginalSource as DependencyObject) != null)
                 return;
@@ -96,8 +97,8 @@ public partial class RegionCaptureWindow : Window
         DependencyObject? original = e.OriginalSource as DependencyObject;
         // Los controles del velo (botones, campos tamaño exacto, thumbs) deben
         // seguir siendo interactivos y no reiniciar el selector.
-        if (FindAncestor<System.Windows.Controls.Primitives.ButtonBase>(original) != null ||
-            FindAncestor<System.Windows.Controls.Primitives.Thumb>(original) != null ||
+        if (FindAncestor<ButtonBase>(original) != null ||
+            FindAncestor<Thumb>(original) != null ||
             FindAncestor<TextBox>(original) != null ||
             FindAncestor<ComboBox>(original) != null)
             return;
@@ -302,7 +303,7 @@ public partial class RegionCaptureWindow : Window
 
     private void Root_Right(object s, MouseButtonEventArgs e) => Cancel();
 
-    private void MoveThumb_DragDelta(object s, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+    private void MoveThumb_DragDelta(object s, DragDeltaEventArgs e)
     {
         if (!HasSelection()) return;
         double newX = Math.Clamp(_selectionRect.X + e.HorizontalChange, 0, Math.Max(0, ActualWidth - _selectionRect.Width));
@@ -311,9 +312,9 @@ public partial class RegionCaptureWindow : Window
         ShowHandles();
     }
 
-    private void Corner_DragDelta(object s, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+    private void Corner_DragDelta(object s, DragDeltaEventArgs e)
     {
-        if (!HasSelection() || s is not System.Windows.Controls.Primitives.Thumb thumb) return;
+        if (!HasSelection() || s is not Thumb thumb) return;
         double left = _selectionRect.Left, top = _selectionRect.Top, right = _selectionRect.Right, bottom = _selectionRect.Bottom;
         string tag = thumb.Tag?.ToString() ?? "BR";
         if (tag.Contains('L')) left = Math.Clamp(left + e.HorizontalChange, 0, right - 3);
@@ -451,7 +452,7 @@ public partial class RegionCaptureWindow : Window
             BR.Visibility = ActionBar.Visibility = Visibility.Collapsed;
     }
 
-    private static void PositionHandle(System.Windows.Controls.Primitives.Thumb thumb, double x, double y)
+    private static void PositionHandle(Thumb thumb, double x, double y)
     {
         Canvas.SetLeft(thumb, x - thumb.Width / 2);
         Canvas.SetTop(thumb, y - thumb.Height / 2);

@@ -82,10 +82,10 @@ public partial class SmartCaptureWindow : Window
     {
         if (_target == null) { SystemSounds.Beep.Play(); return; }
         var bounds = System.Windows.Forms.SystemInformation.VirtualScreen;
-        int x = Math.Clamp((int)_target.X - bounds.Left, 0, _source.PixelWidth - 1);
-        int y = Math.Clamp((int)_target.Y - bounds.Top, 0, _source.PixelHeight - 1);
-        int w = Math.Clamp((int)_target.Width, 1, _source.PixelWidth - x);
-        int h = Math.Clamp((int)_target.Height, 1, _source.PixelHeight - y);
+        int x = Math.Clamp(_target.X - bounds.Left, 0, _source.PixelWidth - 1);
+        int y = Math.Clamp(_target.Y - bounds.Top, 0, _source.PixelHeight - 1);
+        int w = Math.Clamp(_target.Width, 1, _source.PixelWidth - x);
+        int h = Math.Clamp(_target.Height, 1, _source.PixelHeight - y);
         SelectedPixelRect = new Int32Rect(x, y, w, h);
         Result = new CroppedBitmap(_source, SelectedPixelRect.Value); Result.Freeze();
         DialogResult = true; Close();
