@@ -361,8 +361,7 @@ public partial class EditorWindow
     {
         var area = _configuredMarksArea;
         var at = WatermarkService.Position(position, area.Width, area.Height, size.Width, size.Height, offsetX, offsetY);
-        var item = CreateDesigner(payload, area.X + at.X, area.Y + at.Y, size.Width, size.Height);
-        return item;
+        return CreateDesigner(payload, area.X + at.X, area.Y + at.Y, size.Width, size.Height);
     }
 
     private DesignerItem InsertConfiguredDate()
